@@ -1,0 +1,30 @@
+using Dallevo.Core.Networking.SilkroadSecurityAPI;
+using Dallevo.Core.Logging;
+using static EvmeZa.Server.TCPProxy;
+using EvmeZa.Utilities;
+using Dallevo.Core;
+
+namespace EvmeZa.Framework.PacketCreator.Client
+{
+    public static class Gateway
+    {
+        public static async Task LoginReply(Session session)
+        {
+            try
+            {
+                // The client parses fields in write order, so these writes must not be reordered.
+                Packet test = new Packet(0xA102, true);
+                test.WriteAscii(ResourceStrings.GetString(2219));
+                test.WriteUInt32(session.LoginData.LoginId);
+                // The cast keeps only the low 16 bits of the port.
+                test.WriteUInt16((ushort)SessionManager.AgentPort);
+                test.WriteUInt8((byte)1);
+                await session.SendToClient(test);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ResourceStrings.GetString(2245), ex);
+            }
+        }
+    }
+}
