@@ -7,9 +7,9 @@ public sealed class ChunkMap
 {
     public List<ChunkEntry> Chunks { get; set; } = new();
 
-    public void AddChunk(long offset, long size, bool isFree)
+    public void AddChunk(long offset, long size, bool free)
     {
-        Chunks.Add(new ChunkEntry { Offset = offset, Size = size, IsFree = isFree });
+        Chunks.Add(new ChunkEntry { Offset = offset, Size = size, IsFree = free });
     }
 
     public ChunkEntry? FindFreeChunk(long requiredSize)
