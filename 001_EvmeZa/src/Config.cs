@@ -5,6 +5,9 @@ namespace EvmeZa;
 /// </summary>
 public static class Config
 {
+    /// <summary>The launcher's folder inside the media archive.</summary>
+    public const string ContainerPath = "launcher";
+
     public static class Container
     {
         public static class Password

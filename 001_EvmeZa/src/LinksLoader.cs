@@ -149,8 +149,8 @@ namespace EvmeZa
                 MacroGuide = GetIndexedValue(values, "3"),
                 Instagram = GetIndexedValue(values, "4"),
                 TikTok = GetIndexedValue(values, "5"),
-                Facebook = GetIndexedValue(values, "+"),
-                Discord = GetIndexedValue(values, "6")
+                Facebook = GetIndexedValue(values, "6"),
+                Discord = GetIndexedValue(values, "7")
             };
         }
 

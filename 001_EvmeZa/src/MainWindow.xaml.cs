@@ -12,6 +12,7 @@ using EvmeZa.Launcher;
 using Hardcodet.Wpf.TaskbarNotification;
 using Dallevo.Core.Logging;
 using Dallevo.Core.Security;
+using Session = EvmeZa.Framework.Session;
 
 namespace EvmeZa;
 
@@ -491,7 +492,7 @@ public partial class MainWindow : Window
 
     private void OnMacroGuideButtonClick(object sender, RoutedEventArgs e)
     {
-        string url = Config.Links.Trailer;
+        string url = Config.Links.MacroGuide;
         Process.Start(new ProcessStartInfo
         {
             FileName = url,

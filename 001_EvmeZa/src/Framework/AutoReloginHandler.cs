@@ -280,9 +280,9 @@ public sealed class AutoReloginHandler(Session session)
             return;
         }
 
-        // The cast applies before the division and this rounds up by a whole second: 2400 ms left
-        // shows 3, exactly 3000 shows 4, and 1 ms shows 1. Zero or less clears the display.
-        GameState.SetReconnectionState(value <= 0 ? 0 : (int)(value + 1000) / 1000);
+        // Rounds up to whole seconds: 2400 ms left shows 3, exactly 3000 shows 3, and 1 ms shows 1.
+        // Zero or less clears the display.
+        GameState.SetReconnectionState(value <= 0 ? 0 : (int)(value + 999) / 1000);
     }
 
     private bool IsGatewayLoginTimedOut()

@@ -371,7 +371,7 @@ public static class UpdateManager
  return;
  }
  string relativeFilePath = file.FilePath.Replace(folderName + "\\", "");
- targetMIX.AddFile(Path.Combine(relativeFilePath, file.FileName).Replace('\\', '/').ToLower(), file.FileBuffer.ToArray(), bBackup: false, bCompress: true);
+ targetMIX.AddFile(Path.Combine(relativeFilePath, file.FileName).Replace('\\', '/').ToLower(), file.FileBuffer.ToArray());
  }
  Globals.ClientVersion = NewVersion;
  await ContainerManager.PatchVersionFile(NewVersion);

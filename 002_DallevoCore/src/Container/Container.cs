@@ -344,7 +344,8 @@ namespace Dallevo.Core.Container
         }
         /// <summary>
         /// Renames a container entry in place: changes its recorded path and persists metadata.
-        /// The entry's byte <c>ChunkOffset</c> is unchanged, so the bytes stay exactly where they are.
+        /// The entry's byte <c>ChunkOffset</c> is unchanged, so the bytes stay exactly where they are;
+        /// encrypted bytes are re-encrypted there under the new path.
         /// </summary>
         public bool RenameFile(string oldFilePath, string newFilePath)
         {
@@ -359,6 +360,7 @@ namespace Dallevo.Core.Container
 
                 fileEntry.FilePath = newFilePath;
                 fileEntry.ModifiedDate = DateTime.Now;
+                RecryptAfterRename(fileEntry, oldFilePath);
 
                 UpdateMetadata();
                 return true;
@@ -469,8 +471,8 @@ namespace Dallevo.Core.Container
 
         /// <summary>
         /// Renames/moves a container folder: every entry whose path lies under the old folder
-        /// gets the folder prefix swapped for the new one (path swap only — chunk data never
-        /// moves). Chunk data never moves on disk; only container paths are rewritten.
+        /// gets the folder prefix swapped for the new one. Chunk data never moves on disk; encrypted
+        /// entries are re-encrypted in place under their new paths.
         /// </summary>
         public bool RenameFolder(string oldFolderPath, string newFolderPath)
         {
@@ -501,8 +503,10 @@ namespace Dallevo.Core.Container
                 {
                     var suffix = entry.FilePath.StartsWith(oldPrefix, StringComparison.OrdinalIgnoreCase)
                         ? entry.FilePath.Substring(oldPrefix.Length) : "";
+                    var oldPath = entry.FilePath;
                     entry.FilePath = string.IsNullOrEmpty(suffix) ? newFolderPath : PathUtil.Join(newFolderPath, suffix);
                     entry.ModifiedDate = DateTime.Now;
+                    RecryptAfterRename(entry, oldPath);
                 }
                 UpdateMetadata();
                 return true;
@@ -914,6 +918,16 @@ namespace Dallevo.Core.Container
             }
             return fileData;
         }
+        // File encryption is keyed by the entry's path, so a renamed entry's bytes are decrypted
+        // with the old path's nonce and encrypted with the new one, in the same chunk.
+        private void RecryptAfterRename(Metadata.FileEntry entry, string oldPath)
+        {
+            if (!(IsFullEncrypted | entry.IsEncrypted) || entry.ChunkOffset < 0 || entry.FileSize <= 0) return;
+            var data = ReadFileDataFromContainer(entry, useAsync: false, CancellationToken.None).GetAwaiter().GetResult();
+            data = Security.File_EncryptDecrypt(Security.File_EncryptDecrypt(data, Security.GenerateNonce(oldPath)), Security.GenerateNonce(entry.FilePath));
+            WriteDataToContainer(entry, data, useAsync: false, CancellationToken.None).GetAwaiter().GetResult();
+        }
+
         internal static void UpdateFileEntryMetadata(Metadata.FileEntry fileEntry, long newFileSize, bool isEncrypted)
         {
             fileEntry.FileSize = newFileSize;

@@ -4,7 +4,6 @@ using System;
 using System.Threading.Tasks;
 using Dallevo.Core.Logging;
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
-using Dallevo.Core.Threading;
 
 namespace EvmeZa.Launcher.PacketCreator
 {

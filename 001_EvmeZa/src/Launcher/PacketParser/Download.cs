@@ -21,7 +21,7 @@ namespace EvmeZa.Launcher.PacketParser
                     data[x] = _current.ReadUInt8();
                 }
 
-                await global::EvmeZa.UpdateManager.AppendBufferToFile(data);
+                await global::EvmeZa.Launcher.UpdateManager.AppendBufferToFile(data);
             }
             catch (Exception e)
             {

@@ -49,7 +49,11 @@ namespace Dallevo.Core.Networking.Routing
                 while (true)
                 {
                     while (reader.TryRead(out var item))
-                        await _handler(item).ConfigureAwait(false);
+                    {
+                        // A failing handler is logged, and the pump goes on with the next item.
+                        try { await _handler(item).ConfigureAwait(false); }
+                        catch (Exception ex) { Logger.Error("SerialMailbox", ex); }
+                    }
 
                     // Vänta till nästa item utan busy-loop
                     if (!await reader.WaitToReadAsync(_cts.Token)) break;
@@ -58,8 +62,6 @@ namespace Dallevo.Core.Networking.Routing
             catch (OperationCanceledException) { /* normal shutdown */ }
             catch (Exception ex)
             {
-                // Any handler exception ends the pump for good, and later items are queued but
-                // never handled.
                 Logger.Error("SerialMailbox", ex);
             }
         }

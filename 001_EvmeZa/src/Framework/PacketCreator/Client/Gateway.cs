@@ -1,6 +1,5 @@
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
 using Dallevo.Core.Logging;
-using static EvmeZa.Server.TCPProxy;
 using EvmeZa.Utilities;
 using Dallevo.Core;
 

@@ -163,9 +163,9 @@ namespace EvmeZa.Framework.PacketParser.Server
                 {
                     LevelData curLevel = LevelData.GetLevelData(session.Character.CurLevel);
                     // Carries surplus experience into the next level. With Exp_C 1000, Exp 900 and
-                    // a gain of 250, Exp becomes 1150, then 150 at the next level. Since the test
-                    // is strict, Exp equal to Exp_C stays at the current level.
-                    while (session.Character.Exp > curLevel.Exp_C)
+                    // a gain of 250, Exp becomes 1150, then 150 at the next level. Reaching Exp_C
+                    // exactly completes the level too.
+                    while (session.Character.Exp >= curLevel.Exp_C)
                     {
                         session.Character.Exp -= curLevel.Exp_C;
                         session.Character.CurLevel++;
@@ -204,9 +204,8 @@ namespace EvmeZa.Framework.PacketParser.Server
                 session.MacroStats.SXPGained += (ulong)skillExpGained;
 
                 // Every full 400 skill experience counts as one skill point, and the remainder is
-                // kept. 950 gives 2 points and leaves 150. Exactly 400 is not converted until the
-                // next gain.
-                if (session.MacroStats.SXPGained > 400)
+                // kept. 950 gives 2 points and leaves 150; exactly 400 gives 1 and leaves 0.
+                if (session.MacroStats.SXPGained >= 400)
                 {
                     session.MacroStats.SPGained += (session.MacroStats.SXPGained / 400);
                     session.MacroStats.SXPGained %= 400;

@@ -21,7 +21,7 @@ namespace EvmeZa.Framework.PacketParser.Server
                 if (GameConfig.AutoRelog && !string.IsNullOrEmpty(session.LoginData.PinCode))
                 {
                     // Forcing pin code for relog > char selection
-                    Agent.PinCodeDelayed(session);
+                    PacketCreator.Server.Agent.PinCodeDelayed(session);
                 }
 
             }

@@ -35,7 +35,7 @@ namespace EvmeZa.Framework.PacketParser.Server
             catch (Exception ex)
             {
                 // A failed read is logged and swallowed, and ShardId keeps its earlier value.
-                Logger.Error(LangHandler.Get("suppressed_exception"), ex);
+                Logger.Error(LanguageManager.GetLang("suppressed_exception"), ex);
             }
 
             return true;
@@ -76,7 +76,7 @@ namespace EvmeZa.Framework.PacketParser.Server
             }
             catch (Exception ex)
             {
-                Logger.Error(LangHandler.Get("suppressed_exception"), ex);
+                Logger.Error(LanguageManager.GetLang("suppressed_exception"), ex);
             }
 
             return true;
@@ -101,7 +101,7 @@ namespace EvmeZa.Framework.PacketParser.Server
             }
             catch(Exception ex)
             {
-                Logger.Error(LangHandler.Get("suppressed_exception"), ex);
+                Logger.Error(LanguageManager.GetLang("suppressed_exception"), ex);
             }
             return true;
         }

@@ -13,10 +13,9 @@ public struct AchievementProgressUpdate : IDatabaseUpdate
     public int CharID { get; set; }
 
     /// <summary>
-    /// Updates merge by QuestID alone, so two characters queuing the same quest share a key and
-    /// only one survives.
+    /// Updates merge per character and quest, so each character's progress on a quest is one row.
     /// </summary>
-    public object GetMergeKey() => QuestID;
+    public object GetMergeKey() => (CharID, QuestID);
     public string TableName => "_CharAchievementQuests";
 
     public SqlParameter[] GetSqlParameters(int paramIndex) => new[]
