@@ -16,7 +16,7 @@ namespace EvmeZa
     /// </summary>
     public static class ContainerManager
     {
-        private static readonly byte[] baseKey = Convert.FromBase64String("RmF0YXdhcmUgSW5ub3ZhdGlvbiwgSW5jLiDsnbQg7Yyo7YpermEga/snYQg7ISc67mE7Iqk7J2866GcIOuPmeunpO2VmOyYgOyKteuLiOuLpS4=");
+        private static readonly byte[] baseKey = Convert.FromBase64String("RmF0YXdhcmUgSW5ub3ZhdGlvbiwgSW5jLiDsnbQg7Yyo7YpermEga/snYQg7ISc67mE7Iqk7J2866GcIOuPmeunpO2VmOyYgOyKteuLiOuLpS4==");
         private static Container mediaContainer = null;
         private static Container dataContainer = null;
         private static Container mapContainer = null;
