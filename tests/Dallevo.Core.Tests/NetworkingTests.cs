@@ -16,13 +16,19 @@ public sealed class NetworkingTests
 
     static NetworkingTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-    private static int FreePort()
+    /// <summary>Starts the listener on a port the OS picks, trying again if it is taken meanwhile.</summary>
+    private static int StartOnFreePort(SocketListener listener)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        for (int attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            if (listener.Start(new IPEndPoint(IPAddress.Loopback, port)))
+                return port;
+            Assert.True(attempt < 5, "No free port could be bound.");
+        }
     }
 
     /// <summary>The next packet that is not part of the handshake.</summary>
@@ -78,8 +84,7 @@ public sealed class NetworkingTests
             Assert.True(await connection.Connect(socket));
             accepted.SetResult(connection);
         };
-        int port = FreePort();
-        Assert.True(listener.Start(new IPEndPoint(IPAddress.Loopback, port)));
+        int port = StartOnFreePort(listener);
         try
         {
             var client = new Connection();
@@ -114,11 +119,9 @@ public sealed class NetworkingTests
     [Fact]
     public async Task Listener_refuses_connections_past_its_per_address_rate()
     {
-        int handled = 0;
+        // Without an _incoming handler, accepted sockets are published on NewSockets.
         var listener = new SocketListener(maxConcurrentAccepts: 1, maxConnectionsPerSecond: 2, connectionRateWindowMs: 60_000);
-        listener._incoming = socket => { Interlocked.Increment(ref handled); return Task.CompletedTask; };
-        int port = FreePort();
-        Assert.True(listener.Start(new IPEndPoint(IPAddress.Loopback, port)));
+        int port = StartOnFreePort(listener);
         var clients = new List<TcpClient>();
         try
         {
@@ -128,12 +131,14 @@ public sealed class NetworkingTests
                 await client.ConnectAsync(IPAddress.Loopback, port);
                 clients.Add(client);
             }
-            var deadline = DateTime.UtcNow + Timeout;
-            while (Volatile.Read(ref handled) + listener.TotalRejects < 3 && DateTime.UtcNow < deadline)
+            using var cts = new CancellationTokenSource(Timeout);
+            (await listener.NewSockets.ReadAsync(cts.Token)).Dispose();
+            (await listener.NewSockets.ReadAsync(cts.Token)).Dispose();
+            while (listener.TotalRejects == 0 && !cts.IsCancellationRequested)
                 await Task.Delay(20);
 
             Assert.Equal(1, listener.TotalRejects);
-            Assert.Equal(2, handled);
+            Assert.False(listener.NewSockets.TryRead(out _));
         }
         finally
         {

@@ -125,7 +125,7 @@ public sealed class SqlDataTests : IAsyncLifetime
         var rows = new DataTable();
         rows.Columns.Add("Id", typeof(int));
         rows.Rows.Add(2);
-        await provider.GetRequiredService<IBulkWriter>().WriteAsync(DbTarget.Shard, "Shard", rows);
+        await provider.GetRequiredService<IBulkWriter>().WriteAsync(DbTarget.Shard, "Shard", rows.CreateDataReader());
 
         Assert.Equal(2, await sql.ScalarShardROAsync<int>("SELECT COUNT(*) FROM Shard"));
     }
