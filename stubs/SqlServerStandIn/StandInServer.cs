@@ -6,7 +6,6 @@
 // and bulk copy (the metadata query SqlBulkCopy runs first, "insert bulk" and the rows it sends).
 // SQLite errors reach the client as SQL errors. Nothing else of SQL Server is there.
 using System.Buffers.Binary;
-using System.Data;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -251,7 +250,7 @@ public sealed class StandInServer : IAsyncDisposable
                 return;
             }
 
-            long affected = Execute(text, [], response, TdsWriter.DoneMore | TdsWriter.DoneCount, 0xFD);
+            long affected = Execute(text, [], response, 0xFD);
             response.Done(affected >= 0 ? TdsWriter.DoneCount : (ushort)0, 0, Math.Max(0, affected));
         }
 
@@ -274,7 +273,7 @@ public sealed class StandInServer : IAsyncDisposable
             }
 
             var statement = (string)parameters[0].Value;
-            long affected = Execute(statement, parameters.Skip(2).ToList(), response, TdsWriter.DoneMore | TdsWriter.DoneCount, 0xFF);
+            long affected = Execute(statement, parameters.Skip(2).ToList(), response, 0xFF);
             if (affected >= 0)
                 response.Done(TdsWriter.DoneMore | TdsWriter.DoneCount, 0, affected, 0xFF);
             response.Byte(0x79);
@@ -283,7 +282,7 @@ public sealed class StandInServer : IAsyncDisposable
         }
 
         /// <summary>Runs SQL on SQLite, writing each result set; returns the rows changed, or -1.</summary>
-        private long Execute(string sql, List<(string Name, object Value)> parameters, TdsWriter response, ushort resultDoneStatus, byte doneToken)
+        private long Execute(string sql, List<(string Name, object Value)> parameters, TdsWriter response, byte doneToken)
         {
             using var command = _db!.CreateCommand();
             command.CommandText = sql;
@@ -311,7 +310,7 @@ public sealed class StandInServer : IAsyncDisposable
                     .ToList();
                 response.ColumnMetadata(columns);
                 foreach (var row in rows) response.Row(columns, row);
-                response.Done(resultDoneStatus, TdsWriter.SelectCommand, rows.Count, doneToken);
+                response.Done(TdsWriter.DoneMore | TdsWriter.DoneCount, TdsWriter.SelectCommand, rows.Count, doneToken);
             }
             while (reader.NextResult());
             return reader.RecordsAffected;

@@ -20,7 +20,6 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
 
         public ushort Opcode { get; }
         public bool Encrypted { get; }
-        public bool Locked => m_data != null;
         /// <summary>The payload's length in bytes.</summary>
         public int Length => m_data?.Length ?? m_writer.Length;
 
