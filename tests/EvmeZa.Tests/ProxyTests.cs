@@ -13,7 +13,7 @@ namespace EvmeZa.Tests;
 /// <summary>
 /// The proxy between a game client and a gateway server, both played by the test. The proxy's own
 /// connect-out (EstablishClientConnection) shows a WPF message box on failure and so cannot run
-/// without WPF; the test hands the session its server connection instead.
+/// without WPF; the test connects the session's own server connection instead.
 /// </summary>
 public sealed class ProxyTests
 {
@@ -34,9 +34,8 @@ public sealed class ProxyTests
             Assert.True(await session.StartAsync(SessionType.Gateway, await clientSocket.WaitAsync(TestSupport.Timeout)));
             Assert.Equal(ConnectionState.GatewayOnline, GameState.ViewModel.ConnectionState);
 
-            var toGateway = new Connection();
+            var toGateway = (Connection)typeof(Session).GetField("_clientConnection", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(session)!;
             Assert.True(await toGateway.Connect(new IPEndPoint(IPAddress.Loopback, gatewayPort), null, true));
-            typeof(Session).GetField("_clientConnection", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(session, toGateway);
             var gateway = await acceptGateway();
 
             var login = new Packet(0x6102);
@@ -67,6 +66,24 @@ public sealed class ProxyTests
             Assert.Equal((3, "hero", "pass word", 4711u, "2468", "Knight", "Knight"),
                 (replayed.LoginData.ShardId, replayed.LoginData.Username, replayed.LoginData.Password, replayed.LoginData.LoginId,
                  replayed.LoginData.PinCode, replayed.LoginData.CharacterName, replayed.Character.Name));
+
+            // The gateway hands the login over to the agent; the client leaves the gateway and
+            // connects to the agent listener at once. The gateway run's close must not stop the agent
+            // run.
+            var handover = new Packet(0xA102);
+            handover.WriteUInt8(1);
+            handover.WriteUInt32(4711);
+            handover.WriteAscii("127.0.0.1");
+            handover.WriteUInt16(15884);
+            await gateway.SendAsync(handover);
+            Assert.Equal(0xA102, (await TestSupport.NextAsync(gameClient)).Opcode);
+            var agentSocket = proxyListener.AcceptSocketAsync();
+            Assert.True(await new Connection().Connect(new IPEndPoint(IPAddress.Loopback, proxyPort), null, false));
+            var accepted = await agentSocket.WaitAsync(TestSupport.Timeout);
+            await gameClient.Disconnect();
+            Assert.True(await session.StartAsync(SessionType.Agent, accepted));
+            await Task.Delay(300);
+            Assert.Equal((true, ConnectionState.AgentOnline), (session.Alive, GameState.ViewModel.ConnectionState));
         }
         finally
         {

@@ -274,10 +274,12 @@ namespace EvmeZa.Framework
         /// </summary>
         private Task WaitForClosedAsync()
         {
-            return WaitForClosedAsync(_cts.Token);
+            // The run's Type is taken with its token: a newer run may change Type before this
+            // watcher wakes, and the watcher judges by the run it belongs to.
+            return WaitForClosedAsync(Type, _cts.Token);
         }
 
-        private async Task WaitForClosedAsync(CancellationToken token)
+        private async Task WaitForClosedAsync(SessionType type, CancellationToken token)
         {
             try
             {
@@ -291,7 +293,7 @@ namespace EvmeZa.Framework
 
                 // A gateway session that closes while its disconnect is expected, or after the
                 // agent is online, returns without stopping or reporting.
-                if (Type == SessionType.Gateway &&
+                if (type == SessionType.Gateway &&
                     (AutoReloginHandler.IsGatewayDisconnectExpected() || GameState.ViewModel.ConnectionState == ConnectionState.AgentOnline))
                     return;
 
