@@ -429,6 +429,8 @@ public partial class MainWindow : Window
         {
             if (MessageBox.Show(this, "\ud83d\udd79 Do you really want to disconnect?", "EvmeZa", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
+            // Killed on purpose, so the relogin handler does not count it as a lost connection.
+            SessionManager.GetSession().AutoReloginHandler.MarkClientTerminationAsExpected();
             Globals.ClientProcess.Kill();
             Globals.ClientProcess.WaitForExit(5000);
         }
