@@ -53,14 +53,14 @@ namespace EvmeZa
         /// Returns a completed task at once while the open runs in the background. Call
         /// WaitForOpenAndLock to observe the result. The name is lower-cased and trimmed, so it
         /// only matches lower-case constants. An unknown name starts nothing, and a null name
-        /// throws.
+        /// throws. A media archive already open through OpenMedia is kept, not opened again.
         /// </summary>
         public static Task TryOpenContainer(string container)
         {
             switch (container.ToLower().Trim())
             {
                 case Resources.ContainerStrings.Media:
-                    if (mediaOpenTask is null)
+                    if (mediaOpenTask is null && mediaContainer?.IsOpen != true)
                         mediaOpenTask = Task.Run(async () =>
                         {
                             // The field is set before the open finishes. GetContainer and

@@ -35,7 +35,13 @@ public sealed class ArchiveTests : IAsyncDisposable
     [Fact]
     public async Task ContainerManager_patches_and_reads_the_version_and_reads_the_language()
     {
+        // As an update does: media opened ReadWrite, then a packed file's folder names the media
+        // archive; the update writes through the one handle already open.
         Assert.True(await ContainerManager.OpenMedia(FileAccess.ReadWrite));
+        var media = ContainerManager.MediaHandler;
+        await ContainerManager.TryOpenContainer(Resources.ContainerStrings.Media);
+        Assert.True(await ContainerManager.WaitForOpenAndLock());
+        Assert.Same(media, await ContainerManager.GetContainer(Resources.ContainerStrings.Media));
 
         await ContainerManager.PatchVersionFile(188);
 
