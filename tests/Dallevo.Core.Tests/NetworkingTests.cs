@@ -47,12 +47,11 @@ public sealed class NetworkingTests
     {
         var packet = new Packet(opcode, encrypted);
         packet.WriteUInt8(200);
-        packet.WriteInt8(-5);
+        packet.WriteUInt8(251);
         packet.WriteBool(true);
         packet.WriteUInt16(0xBEEF);
         packet.WriteUInt32(0xDEADBEEF);
         packet.WriteUInt64(ulong.MaxValue - 1);
-        packet.WriteInt64(-42);
         packet.WriteAscii("Grüße");
         packet.WriteBytes([1, 2, 3]);
         return packet;
@@ -66,10 +65,9 @@ public sealed class NetworkingTests
         Assert.True(packet.ReadBool());
         Assert.Equal((ushort)0xBEEF, packet.ReadUInt16());
         Assert.Equal(0xDEADBEEF, packet.ReadUInt32());
-        Assert.Equal(ulong.MaxValue - 1, packet.ReadUInt64());
-        Assert.Equal(-42, packet.ReadInt64());
+        Assert.Equal(-2, packet.ReadInt64());
         Assert.Equal("Grüße", packet.ReadAscii());
-        Assert.Equal(new byte[] { 1, 2, 3 }, packet.ReadBytes(3));
+        Assert.Equal(((ushort)0x0201, (byte)3), (packet.ReadUInt16(), packet.ReadUInt8()));
         Assert.Throws<EndOfStreamException>(() => packet.ReadUInt8());
     }
 

@@ -76,8 +76,8 @@ public sealed class ArchiveTests : IAsyncDisposable
     private static Dallevo.Core.Networking.SilkroadSecurityAPI.Packet Exp(long gained) => TestSupport.Received(0x3056, p =>
     {
         p.WriteUInt32(1);
-        p.WriteInt64(gained);
-        p.WriteInt64(0);
+        p.WriteUInt64((ulong)gained);
+        p.WriteUInt64(0);
         p.WriteUInt8(0);
     });
 

@@ -18,11 +18,11 @@ public sealed class StatsTests : IDisposable
         GameConfig.AutoRelog = GameConfig.AutoHuntOn = GameConfig.AutoSkillOn = false;
     }
 
-    private static Packet Exp(long exp, long skillExp) => Received(0x3056, p => { p.WriteUInt32(1); p.WriteInt64(exp); p.WriteInt64(skillExp); p.WriteUInt8(0); });
+    private static Packet Exp(long exp, long skillExp) => Received(0x3056, p => { p.WriteUInt32(1); p.WriteUInt64((ulong)exp); p.WriteUInt64((ulong)skillExp); p.WriteUInt8(0); });
     private static Packet MacroState(byte type, byte state) => Received(0xAA9E, p => { p.WriteUInt8(type); p.WriteUInt8(state); });
     private static Packet Drop(bool moved, byte type) => Received(0xB034, p => { p.WriteBool(moved); p.WriteUInt8(type); });
     private static Packet Status(uint id, byte type, byte level) => Received(0x30BF, p => { p.WriteUInt32(id); p.WriteUInt8(type); p.WriteUInt8(level); });
-    private static Packet Gold(long gold) => Received(0x304E, p => { p.WriteUInt8(1); p.WriteInt64(gold); });
+    private static Packet Gold(long gold) => Received(0x304E, p => { p.WriteUInt8(1); p.WriteUInt64((ulong)gold); });
 
     [Fact]
     public async Task Exp_kills_and_skill_points_count_only_while_a_macro_runs()
@@ -84,9 +84,9 @@ public sealed class StatsTests : IDisposable
         {
             p.WriteUInt32(0); p.WriteUInt32(0); p.WriteUInt8(0);
             p.WriteUInt8(5); p.WriteUInt8(6);
-            p.WriteInt64(1234);
+            p.WriteUInt64(1234);
             p.WriteUInt16(0); p.WriteUInt16(0);
-            p.WriteInt64(99999);
+            p.WriteUInt64(99999);
             p.WriteUInt32(321);
             p.WriteUInt16(0); p.WriteUInt8(0); p.WriteUInt32(0);
             p.WriteUInt32(400); p.WriteUInt32(200);

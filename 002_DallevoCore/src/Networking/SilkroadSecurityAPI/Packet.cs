@@ -12,7 +12,7 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
     public class Packet
     {
         /// <summary>Code page of the text that WriteAscii and ReadAscii carry.</summary>
-        public const int AsciiCodePage = 1252;
+        private const int AsciiCodePage = 1252;
 
         private readonly BufferBuilder m_writer = new BufferBuilder();
         private byte[] m_data;
@@ -49,12 +49,10 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
         private BufferBuilder Writer => m_data == null ? m_writer : throw new InvalidOperationException("Cannot write to a locked packet.");
 
         public void WriteUInt8(byte value) => Writer.Write(value);
-        public void WriteInt8(sbyte value) => Writer.Write(value);
         public void WriteBool(bool value) => Writer.Write((byte)(value ? 1 : 0));
         public void WriteUInt16(ushort value) => Writer.Write(value);
         public void WriteUInt32(uint value) => Writer.Write(value);
         public void WriteUInt64(ulong value) => Writer.Write(value);
-        public void WriteInt64(long value) => Writer.Write(value);
         public void WriteBytes(byte[] value) => Writer.Write(value);
 
         /// <summary>A 16-bit length, then the text in the Windows-1252 code page.</summary>
@@ -82,9 +80,7 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
         public bool ReadBool() => Take(1)[0] != 0;
         public ushort ReadUInt16() => BitConverter.ToUInt16(Take(2));
         public uint ReadUInt32() => BitConverter.ToUInt32(Take(4));
-        public ulong ReadUInt64() => BitConverter.ToUInt64(Take(8));
         public long ReadInt64() => BitConverter.ToInt64(Take(8));
-        public byte[] ReadBytes(int count) => Take(count).ToArray();
         public string ReadAscii() => Encoding.GetEncoding(AsciiCodePage).GetString(Take(ReadUInt16()));
     }
 }
