@@ -88,6 +88,9 @@ public sealed class ProxyTests
         finally
         {
             await session.ShutdownAsync();
+            // The agent run's close watcher reports the shutdown on the pool; it is waited for so
+            // that it cannot change GameState under the next test.
+            SpinWait.SpinUntil(() => session.AutoReloginHandler.DisconnectTimestamp > 0, TestSupport.Timeout);
             gatewayListener.Stop();
             proxyListener.Stop();
         }
