@@ -126,8 +126,15 @@ public sealed class NetworkingTests
             for (int i = 0; i < 3; i++)
             {
                 var client = new TcpClient();
-                await client.ConnectAsync(IPAddress.Loopback, port);
                 clients.Add(client);
+                try
+                {
+                    await client.ConnectAsync(IPAddress.Loopback, port);
+                }
+                catch (SocketException) when (i == 2)
+                {
+                    // The refused third client may see the listener's reset before its connect completes.
+                }
             }
             using var cts = new CancellationTokenSource(Timeout);
             (await listener.NewSockets.ReadAsync(cts.Token)).Dispose();
