@@ -429,8 +429,9 @@ public partial class MainWindow : Window
         {
             if (MessageBox.Show(this, "\ud83d\udd79 Do you really want to disconnect?", "EvmeZa", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
-            // Killed on purpose, so the relogin handler does not count it as a lost connection.
-            SessionManager.GetSession().AutoReloginHandler.MarkClientTerminationAsExpected();
+            // With Auto Relog on, a kill on purpose must not count as a lost connection.
+            if (GameConfig.AutoRelog)
+                SessionManager.GetSession().AutoReloginHandler.MarkClientTerminationAsExpected();
             Globals.ClientProcess.Kill();
             Globals.ClientProcess.WaitForExit(5000);
         }
