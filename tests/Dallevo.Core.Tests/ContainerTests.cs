@@ -53,6 +53,7 @@ public sealed class ContainerTests : IDisposable
         container = Reopen(container);
         Assert.Equal(larger, container.ReadFile("papers/readme.txt"));
         Assert.Equal(secret, container.ReadFile("papers/renamed.bin"));
+        Assert.True(container.Metadata.IsDirectoryExists("papers/empty"));
         var extracted = Path.Combine(_folder, "out", "readme.txt");
         Assert.True(container.ExtractFile("papers/readme.txt", extracted));
         Assert.Equal(larger, File.ReadAllBytes(extracted));
@@ -61,10 +62,11 @@ public sealed class ContainerTests : IDisposable
         Assert.False(container.DeleteFile("papers/readme.txt"));
         Assert.True(container.DeleteFolder("papers"));
         Assert.False(container.Metadata.IsDirectoryExists("papers"));
+        Assert.True(container.CreateNewFolder("kept"));
 
         container = Reopen(container);
         Assert.Null(container.ReadFile("papers/renamed.bin"));
-        Assert.Empty(container.Metadata.fileEntries);
+        Assert.Equal(["kept\\.dummy"], container.Metadata.fileEntries.Select(e => e.FilePath));
         container.CloseContainer();
     }
 

@@ -181,10 +181,7 @@ namespace Dallevo.Core.Container
                 }
 
                 if (Metadata.IsFileExists(filePath))
-                {
-                    UpdateFile(filePath, fileData, isEncrypted);
-                    return true;
-                }
+                    return UpdateFile(filePath, fileData, isEncrypted);
                 if (IsFullEncrypted| isEncrypted)
                 {
                     var nonce = Security.GenerateNonce(filePath);
@@ -430,7 +427,9 @@ namespace Dallevo.Core.Container
             try
             {
                 folderPath = PathUtil.Normalize(folderPath);
-                return Metadata.EnsureFolderMarker(folderPath);
+                if (!Metadata.EnsureFolderMarker(folderPath)) return false;
+                UpdateMetadata();
+                return true;
             }
             catch (Exception ex)
             {
@@ -798,7 +797,7 @@ namespace Dallevo.Core.Container
             using (var memStream = new MemoryStream())
             using (var writer = new BinaryWriter(memStream))
             {
-                var entries = metadata.fileEntries.Where(e => !PathUtil.IsDummy(e.FilePath)).ToList();
+                var entries = metadata.fileEntries;
                 writer.Write(entries.Count());
                 foreach (var entry in entries)
                 {
@@ -810,7 +809,7 @@ namespace Dallevo.Core.Container
                     writer.Write(entry.CreatedDate.Ticks);
                     writer.Write(entry.ModifiedDate.Ticks);
                     writer.Write(entry.ChunkOffset);
-                    writer.Write(false);
+                    writer.Write(PathUtil.IsDummy(entry.FilePath));
                     writer.Write(entry.IsEncrypted);
                 }
                 SerializeChunkMap(writer, metadata.Map);
@@ -835,10 +834,8 @@ namespace Dallevo.Core.Container
                 bool isDummy = reader.ReadBoolean();
                 bool isEncrypted = reader.ReadBoolean();
 
-                // Dummy folder-marker entries only exist to persist an empty folder in the
-                // container metadata; they are not real files, so they are not materialized.
-                if (!isDummy && !PathUtil.IsDummy(filePath))
-                    metadata.AddFileEntry(fileId, filePath, fileSize, createdDate, modifiedDate, chunkOffset, isEncrypted);
+                // Dummy folder-marker entries are loaded too: they are what keeps an empty folder.
+                metadata.AddFileEntry(fileId, filePath, fileSize, createdDate, modifiedDate, chunkOffset, isEncrypted);
             }
             metadata.Map = DeserializeChunkMap(reader);
             return metadata;
