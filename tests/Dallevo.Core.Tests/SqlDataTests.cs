@@ -49,6 +49,7 @@ public sealed class SqlDataTests : IAsyncLifetime
 
         Assert.Equal(2L, await CountAsync("Items"));
         Assert.Equal("Ærø", await _sql.ScalarAsync<string>(DbTarget.Vplus, DbRole.ReadOnly, "SELECT Name FROM Items WHERE Id = @id", p => p.Int("@id", 1)));
+        Assert.Equal(-2, await _sql.ScalarAsync<int?>(DbTarget.Vplus, DbRole.ReadOnly, "SELECT Small FROM Items WHERE Id = @id", p => p.Int("@id", 1)));
 
         var row = await _sql.QuerySingleAsync(DbTarget.Vplus, DbRole.ReadOnly,
             "SELECT Id, Small, Tiny, Big, Flag, Ratio, Code, Stamp FROM Items WHERE Id = @id",
@@ -141,11 +142,14 @@ public sealed class SqlDataTests : IAsyncLifetime
         Assert.Equal(1L, await CountAsync("Attempts"));
     }
 
-    private async Task<DatabaseBatchService<AchievementProgressUpdate>> CreateBatchServiceAsync()
+    private async Task<DatabaseBatchService<AchievementProgressUpdate>> CreateBatchServiceAsync(bool createTable = true)
     {
-        await _sql.ExecVplusAsync("CREATE TABLE _CharAchievementQuests (CharID INT, QuestID INT, Data INT, IsDone BIT)");
+        if (createTable)
+            await CreateQuestTableAsync();
         return new DatabaseBatchService<AchievementProgressUpdate>(_sql, new DatabaseBatchConfig { BatchIntervalMs = 60_000 });
     }
+
+    private Task<int> CreateQuestTableAsync() => _sql.ExecVplusAsync("CREATE TABLE _CharAchievementQuests (CharID INT, QuestID INT, Data INT, IsDone BIT)").AsTask();
 
     private async Task<List<(int CharID, int QuestID, int Data, bool IsDone)>> QuestRowsAsync()
     {
@@ -176,10 +180,13 @@ public sealed class SqlDataTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Batch_service_flushes_on_dispose()
+    public async Task Batch_service_keeps_a_failed_batch_and_flushes_it_on_dispose()
     {
-        var batches = await CreateBatchServiceAsync();
+        var batches = await CreateBatchServiceAsync(createTable: false);
         batches.QueueUpdate(new AchievementProgressUpdate { CharID = 5, QuestID = 1, Data = 9, IsInsert = true });
+        await batches.FlushAsync(); // fails: the table is not there yet
+        Assert.Equal(1, batches.PendingCount);
+        await CreateQuestTableAsync();
 
         await batches.DisposeAsync();
 

@@ -73,10 +73,11 @@ namespace Dallevo.Core.Data.Batches
                 lockTaken = true;
 
                 // Loops until empty because each pass takes at most MaxBatchSize keys; 120 pending
-                // with the default 50 takes three passes.
+                // with the default 50 takes three passes. A failed pass ends the loop; its updates
+                // stay pending.
                 while (!_pendingUpdates.IsEmpty)
                 {
-                    await ProcessPendingUpdatesLocked();
+                    if (!await ProcessPendingUpdatesLocked()) break;
                 }
             }
             catch (OperationCanceledException)
@@ -134,12 +135,16 @@ namespace Dallevo.Core.Data.Batches
             }
             finally
             {
-                // Process any remaining updates before shutting down
+                // Process any remaining updates before shutting down. DisposeAsync has set _disposed
+                // and cancelled the token by now, so this drains them here rather than through
+                // FlushAsync, which returns at once after disposal.
                 if (!_pendingUpdates.IsEmpty)
                 {
                     try
                     {
-                        await FlushAsync();
+                        await _batchSemaphore.WaitAsync();
+                        try { while (!_pendingUpdates.IsEmpty && await ProcessPendingUpdatesLocked()) { } }
+                        finally { _batchSemaphore.Release(); }
                     }
                     catch (Exception ex)
                     {
@@ -149,15 +154,16 @@ namespace Dallevo.Core.Data.Batches
             }
         }
 
-        private async Task ProcessPendingUpdatesLocked()
+        /// <summary>False when the batch failed and its updates were queued again.</summary>
+        private async Task<bool> ProcessPendingUpdatesLocked()
         {
             if (_pendingUpdates.IsEmpty)
-                return;
+                return true;
 
             // Take a snapshot of keys to process
             var keysToProcess = _pendingUpdates.Keys.Take(_config.MaxBatchSize).ToArray();
             if (keysToProcess.Length == 0)
-                return;
+                return true;
 
             var updates = new List<T>(keysToProcess.Length);
             foreach (var key in keysToProcess)
@@ -170,17 +176,15 @@ namespace Dallevo.Core.Data.Batches
                 }
             }
 
-            if (updates.Count > 0)
-            {
-                await ExecuteBatchedUpdates(updates);
-            }
+            return updates.Count == 0 || await ExecuteBatchedUpdates(updates);
         }
 
-        private async Task ExecuteBatchedUpdates(List<T> updates)
+        private async Task<bool> ExecuteBatchedUpdates(List<T> updates)
         {
             if (updates.Count == 0)
-                return;
+                return true;
 
+            var unwritten = new List<T>(updates);
             try
             {
                 // Group updates by table and operation type
@@ -200,11 +204,18 @@ namespace Dallevo.Core.Data.Batches
                     {
                         await ExecuteBatchedUpdateQueries(groupUpdates);
                     }
+                    unwritten.RemoveAll(groupUpdates.Contains);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.Error($"{_config.ServiceName}:DatabaseBatchService:ExecuteBatchedUpdates", ex);
+                // The groups not written go back to the queue, under any newer update for the
+                // same key, so a later batch writes them.
+                foreach (var update in unwritten)
+                    _pendingUpdates.AddOrUpdate(update.GetMergeKey(), update, (key, newer) => (T)newer.MergeWith(update));
+                return false;
             }
         }
 

@@ -72,9 +72,9 @@ public sealed class SqlExecutor : ISqlExecutor
 
             // A NULL column and an empty result both give default(T); for int that is 0.
             if (val is null || val is DBNull) return default;
-            // Convert.ChangeType needs an IConvertible value and a non-nullable target; for T of
-            // int? it throws instead of unwrapping.
-            return (T?)Convert.ChangeType(val, typeof(T));
+            // Convert.ChangeType needs an IConvertible value and a non-nullable target, so for T of
+            // int? the value is converted to int.
+            return (T?)Convert.ChangeType(val, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
         finally { if (tx is null) await conn.DisposeAsync().ConfigureAwait(false); }
     }

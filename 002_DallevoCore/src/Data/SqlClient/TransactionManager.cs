@@ -17,10 +17,18 @@ public sealed class TransactionManager : ITransactionManager
     public async Task<DbTransactionScope> BeginAsync(DbTarget target, DbRole role, IsolationLevel isolation = IsolationLevel.ReadCommitted, CancellationToken ct = default)
     {
         var conn = _factory.Create(target, role);
-        await conn.OpenAsync(ct).ConfigureAwait(false);
-        // The cast holds because the factory hands back a SqlConnection, whose transactions are
-        // SqlTransaction.
-        var tx = (SqlTransaction)await conn.BeginTransactionAsync(isolation, ct).ConfigureAwait(false);
-        return new DbTransactionScope(conn, tx);
+        try
+        {
+            await conn.OpenAsync(ct).ConfigureAwait(false);
+            // The cast holds because the factory hands back a SqlConnection, whose transactions are
+            // SqlTransaction.
+            var tx = (SqlTransaction)await conn.BeginTransactionAsync(isolation, ct).ConfigureAwait(false);
+            return new DbTransactionScope(conn, tx);
+        }
+        catch
+        {
+            await conn.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 }
