@@ -35,4 +35,17 @@ public sealed class LoggingTests : IDisposable
         Assert.Contains("entry 19", text);
         Assert.Contains("IOException: the inner cause", text);
     }
+
+    [Fact]
+    public void File_sink_with_the_default_limit_rolls_a_file_of_five_megabytes()
+    {
+        string path = Path.Combine(_folder, "default.log");
+        var sink = new FileLogSink(path);
+        var entry = new LogEvent(DateTimeOffset.Now, LogLevel.Info, 1, new string('x', 5_000_000), null);
+
+        sink.Write(entry);
+        sink.Write(entry);
+
+        Assert.True(File.Exists(path + ".1"));
+    }
 }

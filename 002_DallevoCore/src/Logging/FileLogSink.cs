@@ -15,7 +15,7 @@ public sealed class FileLogSink : ILogSink
     private readonly int _rollFiles;            // 最多保留文件数 
     private readonly object _gate = new();
 
-    public FileLogSink(string path, long? maxBytes = 5_000_000_000_000, int rollFiles = 3)
+    public FileLogSink(string path, long? maxBytes = 5_000_000, int rollFiles = 3)
     {
         _path = path ?? throw new ArgumentNullException(nameof(path));
         _maxBytes = maxBytes;

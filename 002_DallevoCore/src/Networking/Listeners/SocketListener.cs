@@ -108,6 +108,7 @@ public sealed class SocketListener
             }
 
             _endPoint = endPoint;
+            _cleanupTimer.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
             _cancellationTokenSource = new CancellationTokenSource();
             // The semaphore is sized to the loop count, so each loop can always take a slot.
             _acceptSemaphore = new SemaphoreSlim(_maxConcurrentAccepts, _maxConcurrentAccepts);
@@ -132,6 +133,9 @@ public sealed class SocketListener
         {
             Logger.Error($"Listener start on {_endPoint} failed: {ex.Message}");
             _listening = false;
+            _listener?.Dispose();
+            _acceptSemaphore?.Dispose();
+            _cancellationTokenSource?.Dispose();
         }
 
         return false;
@@ -169,9 +173,9 @@ public sealed class SocketListener
             // Cleanup resources
             _acceptSemaphore?.Dispose();
             _cancellationTokenSource?.Dispose();
-            // The cleanup timer is created once in the constructor and disposed here, so a stopped
-            // listener does not prune trackers if started again.
-            _cleanupTimer?.Dispose();
+            // The cleanup timer is created once in the constructor; it pauses here and Start runs it
+            // again.
+            _cleanupTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             Logger.Info($"Listener on {_endPoint} stopped. Stats - Accepts: {_totalAccepts}, Rejects: {_totalRejects}");
         }
@@ -221,9 +225,9 @@ public sealed class SocketListener
     {
         for (int i = 0; i < _maxConcurrentAccepts; i++)
         {
-            // The token only prevents a loop that has not yet started; a running loop checks the
-            // token itself.
-            var acceptTask = Task.Run(AcceptLoopAsync, _cancellationTokenSource!.Token);
+            // No token here: a loop that starts after Stop sees the cancelled token and ends, so
+            // Stop's WhenAll never meets a cancelled task.
+            var acceptTask = Task.Run(AcceptLoopAsync);
             _acceptTasks.Add(acceptTask);
         }
     }
@@ -261,7 +265,7 @@ public sealed class SocketListener
                         {
                             Interlocked.Decrement(ref _activeConnections);
                         }
-                    }, _cancellationTokenSource.Token);
+                    });
                 }
                 finally
                 {

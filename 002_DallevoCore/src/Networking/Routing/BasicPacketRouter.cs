@@ -84,9 +84,19 @@ namespace Dallevo.Core.Networking.Routing
             await _globalMailbox.Enqueue(p).ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Releases an ended session's mailbox, its pump and token source; packets still queued for
+        /// it are dropped. A later packet for the same id starts a new mailbox.
+        /// </summary>
+        public async ValueTask RemoveSession(long sessionId)
+        {
+            if (_sessionMailboxes.TryRemove(sessionId, out var mb))
+                await mb.DisposeAsync().ConfigureAwait(false);
+        }
+
         public async ValueTask DisposeAsync()
         {
-            // Session mailboxes are never removed here, so they stay until the router is disposed.
+            // Mailboxes of sessions not removed through RemoveSession are released here.
             foreach (var kv in _sessionMailboxes)
                 await kv.Value.DisposeAsync().ConfigureAwait(false);
 

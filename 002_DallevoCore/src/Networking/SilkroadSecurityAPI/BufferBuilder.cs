@@ -32,8 +32,9 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
         {
             m_locker = new();
             // The default starting capacity is 128 bytes. Extend grows it when a write needs more
-            // room.
+            // room. Pooled arrays are cleared, so a gap left by a positioned write reads as zeros.
             m_buffer = ArrayPool<byte>.Shared.Rent(128);
+            Array.Clear(m_buffer);
             Length = 0;
             m_position = 0;
         }
@@ -41,9 +42,10 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
         public BufferBuilder(int size)
         {
             m_locker = new();
-            // The array comes from the shared pool, which may return one larger than size. Its
-            // contents beyond what has been written are not cleared here.
+            // The array comes from the shared pool, which may return one larger than size. It is
+            // cleared, so a gap left by a positioned write reads as zeros.
             m_buffer = ArrayPool<byte>.Shared.Rent(size);
+            Array.Clear(m_buffer);
             Length = 0;
             m_position = 0;
         }
@@ -60,6 +62,7 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
                 // Only the first Length bytes are carried over, because nothing past Length counts
                 // as written.
                 System.Buffer.BlockCopy(m_buffer, 0, newBuffer, 0, Length);
+                Array.Clear(newBuffer, Length, newBuffer.Length - Length);
                 ArrayPool<byte>.Shared.Return(m_buffer);
                 m_buffer = newBuffer;
             }
