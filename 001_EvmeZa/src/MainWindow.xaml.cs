@@ -19,6 +19,7 @@ namespace EvmeZa;
 public partial class MainWindow : Window
 {
     private TaskbarIcon? notifyIcon;
+    private bool _closeReady;
 
 
     public MainWindow()
@@ -160,9 +161,11 @@ public partial class MainWindow : Window
     private void OnClientProcessExited(object? sender, EventArgs e)
     {
         // Exited arrives on a thread-pool thread, so button changes are marshalled to the
-        // dispatcher. CloseConnectionsAsync is started without being awaited.
+        // dispatcher. CloseConnectionsAsync is started without being awaited, and only for the
+        // current client: an old client's Exited may arrive after a new client has started.
         Dispatcher.BeginInvoke(new Action(ResetClientButtons));
-        SessionManager.CloseConnectionsAsync();
+        if (Globals.ClientProcess == null || sender == Globals.ClientProcess)
+            SessionManager.CloseConnectionsAsync();
     }
 
     private void ResetClientButtons()
@@ -183,6 +186,11 @@ public partial class MainWindow : Window
 
     private async void OnWindowClosing(object? sender, CancelEventArgs e)
     {
+        // The first close is held back until the session is shut down, the client killed and the
+        // tray icon disposed; then the window closes again.
+        if (_closeReady)
+            return;
+        e.Cancel = true;
         await SessionManager.ShutdownAsync();
         if (Globals.IsClientRunning)
         {
@@ -190,6 +198,8 @@ public partial class MainWindow : Window
             Globals.ClientProcess.WaitForExit(5000);
         }
         notifyIcon!.Dispose();
+        _closeReady = true;
+        Close();
     }
 
     private void OnExitButtonClick(object sender, RoutedEventArgs e)
@@ -210,10 +220,10 @@ public partial class MainWindow : Window
                 return;
             Globals.ClientProcess.Kill();
         }
-        // Application.Shutdown raises Closing, which calls ShutdownAsync and disposes the tray
-        // icon again. Both must tolerate a second call.
+        // Application.Shutdown raises Closing, which finds this work done and lets the window close.
         await SessionManager.ShutdownAsync();
         notifyIcon!.Dispose();
+        _closeReady = true;
         Application.Current.Shutdown();
     }
 

@@ -84,13 +84,15 @@ public sealed class ProxyTests
             Assert.True(await session.StartAsync(SessionType.Agent, accepted));
             await Task.Delay(300);
             Assert.Equal((true, ConnectionState.AgentOnline), (session.Alive, GameState.ViewModel.ConnectionState));
+
+            // A shutdown on purpose is not reported as a lost connection by the run's close watcher.
+            await session.ShutdownAsync();
+            await Task.Delay(300);
+            Assert.Equal(0L, session.AutoReloginHandler.DisconnectTimestamp);
         }
         finally
         {
             await session.ShutdownAsync();
-            // The agent run's close watcher reports the shutdown on the pool; it is waited for so
-            // that it cannot change GameState under the next test.
-            SpinWait.SpinUntil(() => session.AutoReloginHandler.DisconnectTimestamp > 0, TestSupport.Timeout);
             gatewayListener.Stop();
             proxyListener.Stop();
         }

@@ -102,6 +102,8 @@ namespace EvmeZa.Framework
                     AutoReloginHandler.NotifyAgentConnected();
 
                 await StopAsync();
+                // Packets still queued from the previous run belong to its connections.
+                while (_channel.Reader.TryRead(out _)) { }
 
                 _cts = new CancellationTokenSource();
                 _clientConnection = new Connection();
@@ -168,8 +170,8 @@ namespace EvmeZa.Framework
                 if (!await _clientConnection.Connect(endpoint, null, true))
                 {
                     // A refused connection ends the whole session, including the accepted client
-                    // socket.
-                    await StopAsync();
+                    // socket, and is reported as a disconnection.
+                    await ClientTerminatedAsync();
                     return false;
                 }
 
@@ -206,7 +208,11 @@ namespace EvmeZa.Framework
                     // With a single reader this normally succeeds after WaitToReadAsync returns
                     // true. If it fails, the loop simply waits again.
                     if (reader.TryRead(out var message))
-                        await ProcessMessageAsync(message, token);
+                    {
+                        // A failing handler is logged, and the loop goes on with the next packet.
+                        try { await ProcessMessageAsync(message, token); }
+                        catch (Exception ex) when (ex is not OperationCanceledException) { Logger.Error("Exception caught while handling a packet.", ex); }
+                    }
                 }
             }
             catch (OperationCanceledException)
@@ -284,7 +290,7 @@ namespace EvmeZa.Framework
             try
             {
                 // The infinite delay ends only on cancellation. WhenAny completes instead of
-                // throwing when that happens, so the checks below run in that case too.
+                // throwing when that happens, so the gateway check below runs in that case too.
                 await Task.WhenAny(
                     _serverConnection.WhenClosed,
                     _clientConnection.WhenClosed,
@@ -295,6 +301,11 @@ namespace EvmeZa.Framework
                 // agent is online, returns without stopping or reporting.
                 if (type == SessionType.Gateway &&
                     (AutoReloginHandler.IsGatewayDisconnectExpected() || GameState.ViewModel.ConnectionState == ConnectionState.AgentOnline))
+                    return;
+
+                // A run stopped on purpose (StopAsync, a restart, ClientTerminatedAsync or
+                // ShutdownAsync) is not reported here; ClientTerminatedAsync reports it itself.
+                if (token.IsCancellationRequested)
                     return;
 
                 // Connections are torn down before the relogin handler is told, so it never sees
