@@ -41,10 +41,12 @@ public sealed class StatsTests : IDisposable
         await Character.ExpGained(_session, Exp(250, 950));
         Assert.Equal((2u, 3ul, 5.0, 150ul), (_session.MacroStats.MobsKilled, _session.MacroStats.SPGained, _session.MacroStats.XPGainedPercent, _session.MacroStats.SXPGained));
         Assert.Equal(2u, GameState.ViewModel.MacroDataSnapshot!.MobsKilled);
+        await Character.ExpGained(_session, Exp(-100, 0));
+        Assert.Equal((0ul, 5.0), (_session.MacroStats.XPGained, _session.MacroStats.XPGainedPercent));
 
         await Macro.State(_session, MacroState(2, 0));
         await Character.ExpGained(_session, Exp(250, 0));
-        Assert.Equal((1250L, 2u), (_session.Character.Exp, _session.MacroStats.MobsKilled));
+        Assert.Equal((1150L, 3u), (_session.Character.Exp, _session.MacroStats.MobsKilled));
     }
 
     [Fact]
@@ -82,7 +84,7 @@ public sealed class StatsTests : IDisposable
         _session.Character.Name = "Knight";
         var data = Received(0, p =>
         {
-            p.WriteUInt32(0); p.WriteUInt32(0); p.WriteUInt8(0);
+            p.WriteUInt32(0); p.WriteUInt32(1907); p.WriteUInt8(0);
             p.WriteUInt8(5); p.WriteUInt8(6);
             p.WriteUInt64(1234);
             p.WriteUInt16(0); p.WriteUInt16(0);
@@ -95,7 +97,7 @@ public sealed class StatsTests : IDisposable
         await Character.Data(_session, Received(0x3013, p => p.WriteBytes(data[..20])));
         await Character.Data(_session, Received(0x3013, p => p.WriteBytes(data[20..])));
         await Character.DataEnd(_session, Received(0x34A6, _ => { }));
-        Assert.Equal(new Framework.Snapshots.GameDataSnapshot("Knight", 0, 5, 6, 321, 1234, 99999), GameState.ViewModel.GameDataSnapshot);
+        Assert.Equal(new Framework.Snapshots.GameDataSnapshot("Knight", 1907, 5, 6, 321, 1234, 99999), GameState.ViewModel.GameDataSnapshot);
         Assert.Equal((400u, 200u), (_session.Character.CurrentHP, _session.Character.CurrentMP));
 
         await Vitals.Main(_session, Received(0x303D, p => { p.WriteUInt32(0xA191); p.WriteUInt32(500); }));

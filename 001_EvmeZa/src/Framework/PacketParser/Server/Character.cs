@@ -68,9 +68,10 @@ namespace EvmeZa.Framework.PacketParser.Server
                 // The assembled buffer is read only after Lock.
                 session.DataPacket.Lock();
 
-                // Unused fields are still read in order so the cursor reaches the level bytes.
+                // Unused fields are still read in order so the cursor reaches the level bytes; the
+                // second field is the character's model id.
                 session.DataPacket.ReadUInt32();
-                session.DataPacket.ReadUInt32();
+                session.Character.RefObjID = session.DataPacket.ReadUInt32();
                 session.DataPacket.ReadUInt8();
 
                 session.Character.CurLevel = session.DataPacket.ReadUInt8();
@@ -200,8 +201,9 @@ namespace EvmeZa.Framework.PacketParser.Server
 
                 // Each experience packet is counted as one kill.
                 session.MacroStats.MobsKilled++;
-                session.MacroStats.XPGained += (ulong)expGained;
-                session.MacroStats.SXPGained += (ulong)skillExpGained;
+                // A loss (a negative gain) adds nothing to the gained counters.
+                session.MacroStats.XPGained += (ulong)Math.Max(0, expGained);
+                session.MacroStats.SXPGained += (ulong)Math.Max(0, skillExpGained);
 
                 // Every full 400 skill experience counts as one skill point, and the remainder is
                 // kept. 950 gives 2 points and leaves 150; exactly 400 gives 1 and leaves 0.
