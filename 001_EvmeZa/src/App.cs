@@ -22,7 +22,7 @@ namespace EvmeZa
 
             Logger.Configure(logger =>
             {
-                logger.AddSink(new FileLogSink(logPath, 5000000000000L, 3));
+                logger.AddSink(new FileLogSink(logPath, 5000000L, 3));
 
                 logger.MinimumLevel = LogLevel.Debug;
             });
@@ -40,7 +40,7 @@ namespace EvmeZa
 
             if (!await InitializeAsync(splash))
             {
-                ShowError(splash, OtherStrings.LauncherCorupted, OtherStrings.Error, MessageBoxImage.Information);
+                ShowError(splash, OtherStrings.LauncherCorupted, OtherStrings.Error, MessageBoxImage.Error);
                 Shutdown();
                 return;
             }
@@ -164,11 +164,11 @@ namespace EvmeZa
                 using MemoryStream stream2 = new MemoryStream(conn);
                 using BinaryReader reader2 = new BinaryReader(stream2, Encoding.ASCII);
 
-                // The buffer is one byte shorter than the stream, but exactly 5 bytes are read
-                // into it, so a 6-byte file such as "12345" plus one byte becomes port 12345.
+                // The port is every byte but the last, so "12345" plus one byte becomes port 12345
+                // and "1577" plus one byte becomes port 1577.
                 int lenghtPort = (int)reader2.BaseStream.Length;
 
-                int length = 5;
+                int length = lenghtPort - 1;
 
                 byte[] PortString = new byte[lenghtPort - 1];
 

@@ -269,7 +269,7 @@ namespace EvmeZa
                 await Log.WriteAsync(Log.LogLevel.Error, Log.LogType.Container, Resources.ContainerStrings.LanguageReadError, e.Message);
             }
 
-            return "";
+            return null;
         }
 
         /// <summary>

@@ -40,8 +40,8 @@ namespace EvmeZa
                 
                 // The named form is used only when it yields at least one non-blank link.
                 // Otherwise the text is parsed again as a string-to-string map of numbered keys. A
-                // non-string value makes that parse throw, and the outer catch ends loading with
-                // no log.
+                // non-string value makes that parse throw, and the outer catch logs it and ends
+                // loading.
                 MediaLinks? flatData = JsonSerializer.Deserialize<MediaLinks>(json, options);
                 if (flatData != null && HasAnyLink(flatData))
                 {
@@ -68,8 +68,9 @@ namespace EvmeZa
                 if (!string.IsNullOrWhiteSpace(data.Facebook)) Config.Links.Facebook = data.Facebook;
                 if (!string.IsNullOrWhiteSpace(data.Discord)) Config.Links.Discord = data.Discord;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Dallevo.Core.Logging.Logger.Error("Failed to load links.json.", ex);
             }
         }
 

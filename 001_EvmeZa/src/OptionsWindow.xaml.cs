@@ -89,7 +89,7 @@ namespace EvmeZa
             // The same size is reported once for each refresh rate and colour depth, so the set
             // keeps each WxH only once.
             var resolutions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            DeviceMode vDevMode = new DeviceMode();
+            DeviceMode vDevMode = new DeviceMode { StructSize = (short)System.Runtime.InteropServices.Marshal.SizeOf<DeviceMode>() };
             int i = 0;
 
             // A null device name means the current display device. Mode indexes are walked from 0

@@ -141,7 +141,7 @@ namespace EvmeZa
             {
                 // A malformed URI or an unreadable resource throws, is caught below and ends in
                 // false.
-                var resourceStream = Application.GetResourceStream(new Uri(resourceUri));
+                var resourceStream = Application.GetResourceStream(new Uri(resourceUri, UriKind.RelativeOrAbsolute));
                 if (resourceStream?.Stream != null)
                 {
                     var soundPlayer = new SoundPlayer(resourceStream.Stream);

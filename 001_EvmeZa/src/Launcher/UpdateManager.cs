@@ -173,6 +173,7 @@ public static class UpdateManager
  catch (Exception ex)
  {
  Logger.Error("Error in StartUpdateProcess", ex);
+ updateInProgress = false;
  }
  }
 
@@ -370,7 +371,7 @@ public static class UpdateManager
  UI.Shutdown(0);
  return;
  }
- string relativeFilePath = file.FilePath.Replace(folderName + "\\", "");
+ string relativeFilePath = file.FilePath.Substring(Math.Min(file.FilePath.Length, folderName.Length + 1));
  targetMIX.AddFile(Path.Combine(relativeFilePath, file.FileName).Replace('\\', '/').ToLower(), file.FileBuffer.ToArray());
  }
  Globals.ClientVersion = NewVersion;
@@ -391,6 +392,8 @@ public static class UpdateManager
  catch (Exception ex)
  {
  Logger.Error("Error in PatchAllFiles", ex);
+ UI.ShowMessageBox("Failed to merge files! Please do not try to access the game folder while updating.\nThe launcher will now close.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.None, MessageBoxOptions.None);
+ UI.Shutdown(0);
  }
  }
 
@@ -409,7 +412,8 @@ public static class UpdateManager
  {
  WindowStyle = ProcessWindowStyle.Hidden,
  CreateNoWindow = true,
- Arguments = $"/c move /Y \"{filePath}\" \"{currentPath}\" && start \"\" \"{currentPath}\""
+ // ping waits about three seconds, so this launcher has exited and its file is free to replace.
+ Arguments = $"/c ping -n 4 localhost > nul & move /Y \"{filePath}\" \"{currentPath}\" && start \"\" \"{currentPath}\""
  };
  try
  {
