@@ -831,7 +831,7 @@ namespace Dallevo.Core.Container
                 DateTime createdDate = new DateTime(reader.ReadInt64());
                 DateTime modifiedDate = new DateTime(reader.ReadInt64());
                 long chunkOffset = reader.ReadInt64();
-                bool isDummy = reader.ReadBoolean();
+                reader.ReadBoolean(); // isDummy; a folder marker is also known by its path
                 bool isEncrypted = reader.ReadBoolean();
 
                 // Dummy folder-marker entries are loaded too: they are what keeps an empty folder.
