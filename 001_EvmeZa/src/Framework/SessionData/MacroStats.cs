@@ -108,6 +108,12 @@ public sealed class MacroStats
     /// </summary>
     private Timer? UpdateTimer;
 
+    /// <summary>
+    ///     Serializes timer updates with Shutdown, so an update in flight cannot write old totals
+    ///     over its reset.
+    /// </summary>
+    private readonly object StatsLock = new();
+
     #endregion
 
     /// <summary>
@@ -147,9 +153,12 @@ public sealed class MacroStats
         try
         {
             // Stopping the timer first keeps new ticks from publishing fresh totals over the
-            // reset.
-            DisposeTimer();
-            ResetStats();
+            // reset; the lock waits for an update already in flight.
+            lock (StatsLock)
+            {
+                DisposeTimer();
+                ResetStats();
+            }
         }
         catch (Exception Ex)
         {
@@ -280,12 +289,21 @@ public sealed class MacroStats
     /// </summary>
     private void UpdateStats()
     {
-        // Add the elapsed span before LastUpdateTick is overwritten, or the delta is lost. For
-        // example, last 10000 and now 11600 adds 1600 ms to TotalHuntTick.
-        TotalHuntTick += Environment.TickCount64 - LastUpdateTick;
-        LastUpdateTick = Environment.TickCount64;
+        lock (StatsLock)
+        {
+            // A tick that was already running when Shutdown stopped the timer publishes nothing.
+            if (UpdateTimer == null)
+            {
+                return;
+            }
 
-        GameState.SetMacroDataSnapshot(MacroDataSnapshot.CreateFromSession(Session));
+            // Add the elapsed span before LastUpdateTick is overwritten, or the delta is lost. For
+            // example, last 10000 and now 11600 adds 1600 ms to TotalHuntTick.
+            TotalHuntTick += Environment.TickCount64 - LastUpdateTick;
+            LastUpdateTick = Environment.TickCount64;
+
+            GameState.SetMacroDataSnapshot(MacroDataSnapshot.CreateFromSession(Session));
+        }
     }
 
     #endregion
