@@ -23,7 +23,7 @@ public sealed class ConsoleLogSink : ILogSink
 
         Console.WriteLine(headerline + message);
 
-        ReleaseConsoloColorToDefault();
+        ReleaseConsoleColorToDefault();
     }
 
     private void SetConsoleColorOnLevel(LogLevel level)
@@ -54,7 +54,7 @@ public sealed class ConsoleLogSink : ILogSink
         Console.ForegroundColor = cc;
     }
 
-    private void ReleaseConsoloColorToDefault()
+    private void ReleaseConsoleColorToDefault()
     {
         // Resets to Cyan, which the sink uses as its default, not the console's original colour.
         Console.ForegroundColor = ConsoleColor.Cyan;

@@ -18,17 +18,17 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
             StringBuilder sbHex = new StringBuilder();
             StringBuilder sbChar = new StringBuilder();
 
-            int count2 = count;
-            if (count2 % 16 != 0)
+            int paddedCount = count;
+            if (paddedCount % 16 != 0)
             {
                 // Round the count up to a whole row of 16, so a partial last row is padded; a
                 // count of 20 becomes 32.
-                count2 += (16 - (count2 % 16));
+                paddedCount += (16 - (paddedCount % 16));
             }
 
             // The loop runs one step past the padded count so the final row's character column is
-            // flushed at i == count2.
-            for (int i = 0; i <= count2; ++i)
+            // flushed at i == paddedCount.
+            for (int i = 0; i <= paddedCount; ++i)
             {
                 if (i % 16 == 0)
                 {
@@ -38,7 +38,7 @@ namespace Dallevo.Core.Networking.SilkroadSecurityAPI
                         sbChar.Clear();
                     }
 
-                    if (i != count2)
+                    if (i != paddedCount)
                     {
                         // Each row starts with its offset within the dumped range, printed as ten
                         // decimal digits, not as an absolute buffer index.
