@@ -28,7 +28,7 @@ namespace Dallevo.Core.Container
         public int MetadataNewRequiredSize { get; set; }
         private int MetadataSignatureLength { get; set; }
         public bool IsOpen => IsStreamOpen;
-        private FileStream _fileStream { get; set; }
+        private FileStream _fileStream;
         private bool IsStreamOpen => _fileStream != null;
 
         /// <summary>Flushes and closes the container stream, swallowing cleanup errors.</summary>
@@ -248,7 +248,6 @@ namespace Dallevo.Core.Container
         /// file's current chunk if it fits; otherwise frees that chunk and re-allocates, then
         /// updates the entry size/encryption flag and re-serializes the metadata.
         /// </summary>
-        /// <summary>Synchronous update; delegates to the shared async core.</summary>
         public bool UpdateFile(string filePath, byte[] newFileData, bool isEncrypted = false)
         {
             if (!EnsureOpen("UpdateFile")) return false;
@@ -364,7 +363,7 @@ namespace Dallevo.Core.Container
             }
             catch (Exception ex)
             {
-                Logger.Error($"RenameFile failed '{oldFilePath}' ? '{newFilePath}'.", ex);
+                Logger.Error($"RenameFile failed '{oldFilePath}' -> '{newFilePath}'.", ex);
                 return false;
             }
         }
@@ -512,7 +511,7 @@ namespace Dallevo.Core.Container
             }
             catch (Exception ex)
             {
-                Logger.Error($"RenameFolder failed '{oldFolderPath}' ? '{newFolderPath}'.", ex);
+                Logger.Error($"RenameFolder failed '{oldFolderPath}' -> '{newFolderPath}'.", ex);
                 return false;
             }
         }
@@ -798,7 +797,7 @@ namespace Dallevo.Core.Container
             using (var writer = new BinaryWriter(memStream))
             {
                 var entries = metadata.fileEntries;
-                writer.Write(entries.Count());
+                writer.Write(entries.Count);
                 foreach (var entry in entries)
                 {
                     var filePathBytes = Encoding.UTF8.GetBytes(entry.FilePath);
@@ -880,8 +879,7 @@ namespace Dallevo.Core.Container
             var decryptedPwd = useAsync
                 ? await Task.Run(() => RSAHelper.DecryptRsaKey(storedPwd), ct)
                 : RSAHelper.DecryptRsaKey(storedPwd);
-            byte[] storedPasswordBytes = decryptedPwd;
-            if (Encoding.UTF8.GetString(storedPasswordBytes) != userPassword)
+            if (Encoding.UTF8.GetString(decryptedPwd) != userPassword)
                 throw new InvalidOperationException("Invalid password!");
         }
 

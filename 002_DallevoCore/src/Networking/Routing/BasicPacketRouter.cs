@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
+using System.Threading.Channels;
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
-using Dallevo.Core.Networking.Routing;
 
 namespace Dallevo.Core.Networking.Routing
 {
@@ -32,7 +32,7 @@ namespace Dallevo.Core.Networking.Routing
         /// </summary>
         private readonly Func<Packet, long?> _tryGetSessionIdNonDestructive;
         private readonly int _sessionMailboxCapacity;
-        private readonly global::System.Threading.Channels.BoundedChannelFullMode _sessionFullMode;
+        private readonly BoundedChannelFullMode _sessionFullMode;
 
         /// <param name="executeWithSwitch">Din port till produktions-executorn</param>
         /// <param name="isSessionScoped">Pekar ut om paketet ska serialiseras per session (t.ex. in-game actions)</param>
@@ -43,7 +43,7 @@ namespace Dallevo.Core.Networking.Routing
             Func<Packet, long?> tryGetSessionIdNonDestructive,
             int globalCapacity = 512,
             int sessionCapacity = 256,
-            global::System.Threading.Channels.BoundedChannelFullMode sessionFullMode = global::System.Threading.Channels.BoundedChannelFullMode.Wait)
+            BoundedChannelFullMode sessionFullMode = BoundedChannelFullMode.Wait)
         {
             _executeWithSwitch = executeWithSwitch ?? throw new ArgumentNullException(nameof(executeWithSwitch));
             _isSessionScoped = isSessionScoped ?? throw new ArgumentNullException(nameof(isSessionScoped));
