@@ -40,7 +40,7 @@ namespace EvmeZa
 
             if (!await InitializeAsync(splash))
             {
-                ShowError(splash, OtherStrings.LauncherCorupted, OtherStrings.Error, MessageBoxImage.Error);
+                ShowError(splash, OtherStrings.LauncherCorrupted, OtherStrings.Error, MessageBoxImage.Error);
                 Shutdown();
                 return;
             }
@@ -97,12 +97,12 @@ namespace EvmeZa
         {
             try
             {
-                byte[] conn = await ContainerManager.MediaHandler.ReadFileAsync("payload.dll");
+                byte[] fileData = await ContainerManager.MediaHandler.ReadFileAsync("payload.dll");
 
-                if (conn == null)
+                if (fileData == null)
                     return false;
 
-                using MemoryStream stream = new MemoryStream(conn);
+                using MemoryStream stream = new MemoryStream(fileData);
                 using BinaryReader reader = new BinaryReader(stream, Encoding.ASCII);
 
                 Globals.GameLocale = reader.ReadByte();
@@ -123,29 +123,29 @@ namespace EvmeZa
                     // This byte is consumed only to keep the reader aligned with the next field.
                     reader.ReadByte();
 
-                    byte mCharCount = reader.ReadByte();
+                    byte addressCount = reader.ReadByte();
 
                     // The first entry that parses as an IP address, or resolves as a hostname,
                     // wins. Entries that fail to resolve are skipped.
-                    for (int j = 0; j < mCharCount; j++)
+                    for (int j = 0; j < addressCount; j++)
                     {
-                        int hashLength = reader.ReadInt32();
+                        int addressLength = reader.ReadInt32();
 
-                        string serverIp = Encoding.ASCII.GetString(reader.ReadBytes(hashLength));
+                        string serverIp = Encoding.ASCII.GetString(reader.ReadBytes(addressLength));
 
-                        IPAddress mParsedIp;
+                        IPAddress parsedIp;
 
-                        if (!IPAddress.TryParse(serverIp, out mParsedIp))
+                        if (!IPAddress.TryParse(serverIp, out parsedIp))
                         {
                             string? resolvedIp = NetworkHelper.ResolveHostname(serverIp);
 
                             if (resolvedIp == null)
                                 continue;
 
-                            mParsedIp = IPAddress.Parse(resolvedIp);
+                            parsedIp = IPAddress.Parse(resolvedIp);
                         }
 
-                        Globals.ServerIP = mParsedIp.ToString();
+                        Globals.ServerIP = parsedIp.ToString();
                         found = true;
                         break;
                     }
@@ -156,31 +156,31 @@ namespace EvmeZa
                     break;
                 }
 
-                conn = await ContainerManager.MediaHandler.ReadFileAsync("rdef");
+                fileData = await ContainerManager.MediaHandler.ReadFileAsync("rdef");
 
-                if (conn == null)
+                if (fileData == null)
                     return false;
 
-                using MemoryStream stream2 = new MemoryStream(conn);
-                using BinaryReader reader2 = new BinaryReader(stream2, Encoding.ASCII);
+                using MemoryStream portStream = new MemoryStream(fileData);
+                using BinaryReader portReader = new BinaryReader(portStream, Encoding.ASCII);
 
                 // The port is every byte but the last, so "12345" plus one byte becomes port 12345
                 // and "1577" plus one byte becomes port 1577.
-                int lenghtPort = (int)reader2.BaseStream.Length;
+                int portFileLength = (int)portReader.BaseStream.Length;
 
-                int length = lenghtPort - 1;
+                int length = portFileLength - 1;
 
-                byte[] PortString = new byte[lenghtPort - 1];
+                byte[] portBytes = new byte[portFileLength - 1];
 
                 int iPort = 0;
 
                 for (int i = 0; i < length; ++i)
                 {
-                    var next = reader2.ReadByte();
-                    PortString[iPort++] = next;
+                    var next = portReader.ReadByte();
+                    portBytes[iPort++] = next;
                 }
 
-                Globals.ServerPort = Convert.ToInt32(Encoding.UTF8.GetString(PortString));
+                Globals.ServerPort = Convert.ToInt32(Encoding.UTF8.GetString(portBytes));
                 return await Session.ConnectAsync(Globals.ServerIP, Globals.ServerPort);
             }
             catch (Exception)
@@ -214,7 +214,7 @@ namespace EvmeZa
 
                     if (!File.Exists(Path.Combine(Globals.WorkingDirectory, missingFile)))
                     {
-                        ShowError(splash, OtherStrings.ErrorCorupted, OtherStrings.Error, MessageBoxImage.Error);
+                        ShowError(splash, OtherStrings.ErrorCorrupted, OtherStrings.Error, MessageBoxImage.Error);
                         return false;
                     }
                 }

@@ -16,15 +16,15 @@ namespace EvmeZa.Converters
             {
                 return parameter?.ToString() == "%" ? "0.00%" : "N/A";
             }
-            // Despite its name, this holds hours: 1,800,000 ms gives 0.5.
-            double milliseconds = (long)values[1] / (60.0 * 60.0 * 1000); // Convert ms to hours
-            if(milliseconds<=0)
+            // 1,800,000 ms gives 0.5 hours.
+            double hours = (long)values[1] / (60.0 * 60.0 * 1000); // Convert ms to hours
+            if(hours<=0)
             return parameter?.ToString() == "%" ? "0.00%" : "N/A";
 
             if (values[0] is double)
             {
                 double num = (double)values[0];
-                return $"{num / milliseconds:N2}%";
+                return $"{num / hours:N2}%";
             }
             else if (values[0] is ulong)
             {
@@ -33,7 +33,7 @@ namespace EvmeZa.Converters
                
                // The rate is floored first, so N2 always prints ".00". For example, 150 over 0.5 h
                // prints "300.00".
-               return $"{(ulong)Math.Floor(num / milliseconds):N2}";
+               return $"{(ulong)Math.Floor(num / hours):N2}";
             }
             return parameter?.ToString() == "%" ? "0.00%" : "N/A";
         }

@@ -112,7 +112,7 @@ public sealed class AutoReloginHandler(Session session)
             // While a relogin is pending, every state except Online takes this branch. The gateway
             // timeout branch is therefore reached only when no relogin is pending.
             if (connectionState is not Enums.ConnectionState.Online &&
-                _isAutoReloginPending())
+                IsAutoReloginPending())
             {
                 HandleIngameReloginDelay();
             }
@@ -183,7 +183,7 @@ public sealed class AutoReloginHandler(Session session)
 
             GameState.SetState(Enums.ConnectionState.Disconnected);
 
-            if (_isAutoReloginPending())
+            if (IsAutoReloginPending())
             {
                 GameState.SetReconnectionState(-1);
             }
@@ -211,7 +211,7 @@ public sealed class AutoReloginHandler(Session session)
         return value;
     }
 
-    private bool _isAutoReloginPending()
+    private bool IsAutoReloginPending()
     {
         if (!GameConfig.AutoRelog)
         {

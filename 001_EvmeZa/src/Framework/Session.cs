@@ -35,7 +35,7 @@ namespace EvmeZa.Framework
         /// </summary>
         private Connection _clientConnection = new();
         private CancellationTokenSource _cts = new();
-        private Task _telemetryTask;
+        private Task _processQueueTask;
         private bool _alive;
 
         #region Queuing Packets for Threads
@@ -118,7 +118,7 @@ namespace EvmeZa.Framework
 
                 // Each parameterless wrapper reads _cts.Token when it runs on the pool thread, not
                 // when Task.Run is called.
-                _telemetryTask = Task.Run(ProcessQueueAsync);
+                _processQueueTask = Task.Run(ProcessQueueAsync);
 
                 // Parsing packets both from client and server.
                 _ = Task.Run(ReceiveFromClientAsync);

@@ -43,16 +43,16 @@ namespace EvmeZa.Framework
                 // reaches StartAsync first.
                 await _session!.InitializeAsync();
 
-                IPAddress _ipAddress = IPAddress.Parse("127.0.0.1");
-                int gatewayPort = NetworkHelper.FindFreePort(IPAddress.Parse("127.0.0.1"), 1700, 65535);
+                IPAddress localAddress = IPAddress.Parse("127.0.0.1");
+                int gatewayPort = NetworkHelper.FindFreePort(localAddress, 1700, 65535);
                 // The handler is set before Start, so a connection accepted right away already has
                 // a handler.
-                _gatewayListener!._incoming = new IncomingSessions(Gateway_ClientTerminatedHandlerAsync);
-                _gatewayListener.Start(new IPEndPoint(_ipAddress, gatewayPort));
+                _gatewayListener!._incoming = new IncomingSessions(OnGatewayClientAcceptedAsync);
+                _gatewayListener.Start(new IPEndPoint(localAddress, gatewayPort));
 
-                int agentPort = NetworkHelper.FindFreePort(IPAddress.Parse("127.0.0.1"), 1700, 65535);
-                _agentListener!._incoming = new IncomingSessions(Agent_ClientTerminatedHandlerAsync);
-                _agentListener!.Start(new IPEndPoint(_ipAddress, agentPort));
+                int agentPort = NetworkHelper.FindFreePort(localAddress, 1700, 65535);
+                _agentListener!._incoming = new IncomingSessions(OnAgentClientAcceptedAsync);
+                _agentListener!.Start(new IPEndPoint(localAddress, agentPort));
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace EvmeZa.Framework
             }
         }
 
-        private async static Task Gateway_ClientTerminatedHandlerAsync(Socket clientSocket)
+        private async static Task OnGatewayClientAcceptedAsync(Socket clientSocket)
         {
             try
             {
@@ -76,7 +76,7 @@ namespace EvmeZa.Framework
             }
         }
 
-        private async static Task Agent_ClientTerminatedHandlerAsync(Socket clientSocket)
+        private async static Task OnAgentClientAcceptedAsync(Socket clientSocket)
         {
             try
             {

@@ -9,7 +9,7 @@ using Dallevo.Core.Networking.SilkroadSecurityAPI;
 namespace EvmeZa.Launcher.PacketParser
 {
     /// <summary>
-    /// Gateway Networtk Connection Packet Parser
+    /// Gateway Network Connection Packet Parser
     /// </summary>
     public static class Gateway
     {
@@ -70,18 +70,18 @@ namespace EvmeZa.Launcher.PacketParser
                 UpdateManager.DownloadServerPort = _current.ReadUInt16();
                 UpdateManager.DownloadServerIP = _current.ReadAscii();
                 UpdateManager.NewVersion = _current.ReadUInt32();
-                byte AnotherFileFlag = _current.ReadUInt8();
-                while (AnotherFileFlag == 1)
+                byte anotherFileFlag = _current.ReadUInt8();
+                while (anotherFileFlag == 1)
                 {
-                    uint _scan = _current.ReadUInt32();
-                    string _localFile = _current.ReadAscii();
-                    string _remoteFile = _current.ReadAscii();
-                    uint _fileSize = _current.ReadUInt32();
-                    byte _operationCode = _current.ReadUInt8();
+                    uint fileId = _current.ReadUInt32();
+                    string fileName = _current.ReadAscii();
+                    string filePath = _current.ReadAscii();
+                    uint fileLength = _current.ReadUInt32();
+                    byte doPack = _current.ReadUInt8();
                     await UpdateManager.AddUpdateFile(
-                        new DownloadFile(_scan, _localFile, _remoteFile, _fileSize, _operationCode)
+                        new DownloadFile(fileId, fileName, filePath, fileLength, doPack)
                     );
-                    AnotherFileFlag = _current.ReadUInt8();
+                    anotherFileFlag = _current.ReadUInt8();
                 }
                 await UpdateManager.StartUpdateProcess();
             }

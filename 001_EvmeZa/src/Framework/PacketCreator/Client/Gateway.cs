@@ -12,13 +12,13 @@ namespace EvmeZa.Framework.PacketCreator.Client
             try
             {
                 // The client parses fields in write order, so these writes must not be reordered.
-                Packet test = new Packet(0xA102, true);
-                test.WriteAscii(ResourceStrings.GetString(2219));
-                test.WriteUInt32(session.LoginData.LoginId);
+                Packet loginReply = new Packet(0xA102, true);
+                loginReply.WriteAscii(ResourceStrings.GetString(2219));
+                loginReply.WriteUInt32(session.LoginData.LoginId);
                 // The cast keeps only the low 16 bits of the port.
-                test.WriteUInt16((ushort)SessionManager.AgentPort);
-                test.WriteUInt8((byte)1);
-                await session.SendToClient(test);
+                loginReply.WriteUInt16((ushort)SessionManager.AgentPort);
+                loginReply.WriteUInt8(1);
+                await session.SendToClient(loginReply);
             }
             catch (Exception ex)
             {

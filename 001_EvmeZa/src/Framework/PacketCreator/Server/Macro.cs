@@ -19,11 +19,11 @@ namespace EvmeZa.Framework.PacketCreator.Server
         {
             try
             {
-                Packet Update = new(0xF010);
+                Packet update = new(0xF010);
                 // One byte each, type first; send failures are logged, not rethrown.
-                Update.WriteUInt8(type);
-                Update.WriteUInt8(state);
-                await session.SendToServer(Update);
+                update.WriteUInt8(type);
+                update.WriteUInt8(state);
+                await session.SendToServer(update);
             }
             catch (Exception e)
             {

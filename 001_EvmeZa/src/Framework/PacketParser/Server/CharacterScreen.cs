@@ -12,7 +12,7 @@ namespace EvmeZa.Framework.PacketParser.Server
         /// Force Pin Code.
         /// </summary>
         /// <param name="session">The session.</param>
-        /// <param name="current">The current pakcet.</param>
+        /// <param name="current">The current packet.</param>
         public static async Task<bool> PinCodeRequest(Session session, Packet current)
         {
             try

@@ -11,7 +11,7 @@ namespace EvmeZa.Framework.PacketParser.Server
         /// Always returns true, even after a logged error, so callers cannot tell a failed parse
         /// from a good one.
         /// </summary>
-        public static async System.Threading.Tasks.Task<bool> Main(Session session, Dallevo.Core.Networking.SilkroadSecurityAPI.Packet current)
+        public static async Task<bool> Main(Session session, Packet current)
         {
             // Any exception from reading or updating is logged here and does not stop processing.
             try
@@ -110,17 +110,17 @@ namespace EvmeZa.Framework.PacketParser.Server
                 Logger.Error("AgentITimePacket Error:", ex);
             }
 
-            return await Task.FromResult(true);
+            return true;
         }
 
-        public static async System.Threading.Tasks.Task<bool> Update(Session session, Dallevo.Core.Networking.SilkroadSecurityAPI.Packet current)
+        public static async Task<bool> Update(Session session, Packet current)
         {
             try
             {
-                var UniqueId = current.ReadUInt32();
+                var uniqueId = current.ReadUInt32();
                 // Messages about any other unique ID are dropped without reading the rest of the
                 // packet.
-                if (UniqueId == session.Character.UniqueId)
+                if (uniqueId == session.Character.UniqueId)
                 {
                     // Two bytes are skipped before the flag. Removing this read would shift the
                     // flag and both values.
@@ -149,7 +149,7 @@ namespace EvmeZa.Framework.PacketParser.Server
                 Logger.Error("AgentVitalPacket Error:", ex);
             }
 
-            return await Task.FromResult(true);
+            return true;
         }
     }
 }
