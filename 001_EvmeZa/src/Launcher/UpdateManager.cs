@@ -186,12 +186,10 @@ public static class UpdateManager
  {
  if (file.DoPack == 1)
  {
- int num = ((!file.FilePath.Contains('\\')) ? 1 : 0);
- string folderName = ((num == 0) ? file.FilePath.Substring(0, file.FilePath.IndexOf('\\')) : file.FilePath);
+ string folderName = file.FilePath.Contains('\\') ? file.FilePath.Substring(0, file.FilePath.IndexOf('\\')) : file.FilePath;
  if (!checkList.Contains(folderName))
  {
- bool flag = folderName != "update.mix";
- if (flag)
+ if (folderName != "update.mix")
  {
  checkList.Add(folderName);
  }
@@ -246,7 +244,7 @@ public static class UpdateManager
  int pct = 0;
  if (totalWork > 0)
  {
- pct = (int)((float)DownloadedFiles.Count / (float)totalWork * 100f);
+ pct = (int)((float)DownloadedFiles.Count / totalWork * 100f);
  }
  pct = Math.Clamp(pct, 0, 100);
  ProgressReporter?.Report(pct);
@@ -294,10 +292,10 @@ public static class UpdateManager
  {
  using (MemoryStream uncompressedBuffer = new MemoryStream())
  {
- using (MemoryStream memoryStreams = new MemoryStream(file.FileBuffer.ToArray()))
+ using (MemoryStream compressedStream = new MemoryStream(file.FileBuffer.ToArray()))
  {
- memoryStreams.Seek(6L, SeekOrigin.Begin);
- using (DeflateStream decStream = new DeflateStream(memoryStreams, CompressionMode.Decompress))
+ compressedStream.Seek(6L, SeekOrigin.Begin);
+ using (DeflateStream decStream = new DeflateStream(compressedStream, CompressionMode.Decompress))
  {
  await decStream.CopyToAsync(uncompressedBuffer);
  }
@@ -332,18 +330,17 @@ public static class UpdateManager
  UI.Shutdown(0);
  return;
  }
- bool flag = false;
- byte[] buf = new byte[0];
+ bool launcherUpdated = false;
+ byte[] launcherBytes = new byte[0];
  foreach (DownloadFile file in DownloadedFiles)
  {
  if (file.DoPack == 0)
  {
  string currentName = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
- bool flag2 = file.FileName == currentName;
- if (flag2)
+ if (file.FileName == currentName)
  {
- flag = true;
- buf = file.FileBuffer.ToArray();
+ launcherUpdated = true;
+ launcherBytes = file.FileBuffer.ToArray();
  continue;
  }
  string filePath = Path.Combine(Globals.WorkingDirectory, file.FilePath);
@@ -353,16 +350,14 @@ public static class UpdateManager
  Logger.Error("Error in PatchAllFiles, invalid file path: " + targetPath, null);
  continue;
  }
- bool flag3 = !Directory.Exists(filePath);
- if (flag3)
+ if (!Directory.Exists(filePath))
  {
  Directory.CreateDirectory(filePath);
  }
  File.WriteAllBytes(targetPath, file.FileBuffer.ToArray());
  continue;
  }
- int num = ((!file.FilePath.Contains('\\')) ? 1 : 0);
- string folderName = ((num == 0) ? file.FilePath.Substring(0, file.FilePath.IndexOf('\\')) : file.FilePath);
+ string folderName = file.FilePath.Contains('\\') ? file.FilePath.Substring(0, file.FilePath.IndexOf('\\')) : file.FilePath;
  Container targetMIX = await ContainerManager.GetContainer(folderName);
  if (targetMIX == null)
  {
@@ -377,17 +372,16 @@ public static class UpdateManager
  Globals.ClientVersion = NewVersion;
  await ContainerManager.PatchVersionFile(NewVersion);
  await ContainerManager.CloseContainers();
- if (!flag)
+ if (!launcherUpdated)
  {
  await ContainerManager.OpenMedia(FileAccess.Read);
  await UI.InvokeMainWindowAsync(async (MainWindow w) => await w.LauncherReady(), DispatcherPriority.Render);
  return;
  }
  string filename = Path.Combine(Globals.WorkingDirectory, "NewLauncherExe.tmp");
- File.WriteAllBytes(filename, buf);
- Application.Current.Dispatcher.BeginInvoke(new Func<Task>(async () => await ((MainWindow)Application.Current.MainWindow).UpdateVersionText()), System.Array.Empty<object>());
+ File.WriteAllBytes(filename, launcherBytes);
+ Application.Current.Dispatcher.BeginInvoke(new Func<Task>(async () => await ((MainWindow)Application.Current.MainWindow).UpdateVersionText()), Array.Empty<object>());
  await RestartApplication(filename);
- buf = null;
  }
  catch (Exception ex)
  {
@@ -421,10 +415,10 @@ public static class UpdateManager
  {
  Process.Start(psi);
  }
- catch (System.IO.IOException ex3)
+ catch (IOException ioException)
  {
- await Log.WriteAsync(Log.LogLevel.Error, Log.LogType.Connection, "[Launcher Updater]", "Expected exception, win10- taskkill " + ex3.Message);
- await System.Threading.Tasks.Task.Delay(2000);
+ await Log.WriteAsync(Log.LogLevel.Error, Log.LogType.Connection, "[Launcher Updater]", "Expected exception, win10- taskkill " + ioException.Message);
+ await Task.Delay(2000);
  Process.Start(psi);
  }
  catch (Exception exc)
