@@ -111,11 +111,7 @@ namespace EvmeZa
                     // Slot i holds the decoded image for progressBarImages[i]. Slot 0 feeds the
                     // bottom bar brush and slot 1 the gauge, so the array length and path order
                     // must stay in step.
-                    var loader = new
-                    {
-                        mainWindow = mainWindow,
-                        images = new System.Windows.Media.Imaging.BitmapImage?[2]
-                    };
+                    var images = new BitmapImage?[2];
 
                     for (int i = 0; i < progressBarImages.Length; i++)
                     {
@@ -126,7 +122,7 @@ namespace EvmeZa
                             byte[]? imageData = await ContainerManager.MediaHandler.ReadFileAsync(progressBarImages[i]);
                             if (imageData != null)
                             {
-                                loader.images[i] = ConvertBytesToBitmapImage(imageData);
+                                images[i] = ConvertBytesToBitmapImage(imageData);
                             }
                         }
                         catch (Exception)
@@ -138,15 +134,15 @@ namespace EvmeZa
                     // The UI is updated once, after all reads have finished. A slot left null
                     // keeps its target's current picture. Awaiting the operation means this method
                     // completes only after the UI work has run.
-                    await System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+                    await Application.Current.Dispatcher.BeginInvoke(() =>
                     {
-                        if (loader.images[0] != null && loader.mainWindow.BottomBarImageBrush != null)
+                        if (images[0] != null && mainWindow.BottomBarImageBrush != null)
                         {
-                            loader.mainWindow.BottomBarImageBrush.ImageSource = loader.images[0];
+                            mainWindow.BottomBarImageBrush.ImageSource = images[0];
                         }
-                        if (loader.images[1] != null && loader.mainWindow.ProgressBarGaugeImage != null)
+                        if (images[1] != null && mainWindow.ProgressBarGaugeImage != null)
                         {
-                            loader.mainWindow.ProgressBarGaugeImage.Source = loader.images[1];
+                            mainWindow.ProgressBarGaugeImage.Source = images[1];
                         }
                     });
                 }
@@ -176,21 +172,17 @@ namespace EvmeZa
                         byte[]? imageData = await ContainerManager.MediaHandler.ReadFileAsync(mediaKey);
                         if (imageData != null)
                         {
-                            var loader = new
-                            {
-                                resource = resourceKey,
-                                image = ConvertBytesToBitmapImage(imageData)
-                            };
+                            var image = ConvertBytesToBitmapImage(imageData);
 
-                            if (loader.image != null)
+                            if (image != null)
                             {
                                 // Each resource is dispatched as soon as it decodes, so resources
                                 // change one at a time. A failure skips only that entry.
-                                await System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+                                await Application.Current.Dispatcher.BeginInvoke(() =>
                                 {
                                     // The indexer adds the key if absent or replaces the existing
                                     // value.
-                                    System.Windows.Application.Current.Resources[loader.resource] = loader.image;
+                                    Application.Current.Resources[resourceKey] = image;
                                 });
                             }
                         }
@@ -225,11 +217,7 @@ namespace EvmeZa
 
                 try
                 {
-                    var loader = new
-                    {
-                        mainWindow = mainWindow,
-                        images = new System.Windows.Media.Imaging.BitmapImage?[3]
-                    };
+                    var images = new BitmapImage?[3];
 
                     for (int i = 0; i < sliderImages.Length; i++)
                     {
@@ -238,7 +226,7 @@ namespace EvmeZa
                             byte[]? imageData = await ContainerManager.MediaHandler.ReadFileAsync(sliderImages[i]);
                             if (imageData != null)
                             {
-                                loader.images[i] = ConvertBytesToBitmapImage(imageData);
+                                images[i] = ConvertBytesToBitmapImage(imageData);
                             }
                         }
                         catch (Exception)
@@ -247,38 +235,38 @@ namespace EvmeZa
                         }
                     }
 
-                    await System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+                    await Application.Current.Dispatcher.BeginInvoke(() =>
                     {
-                        if (loader.images[0] != null)
+                        if (images[0] != null)
                         {
                             // The image is only applied if the border's Background is already an
                             // ImageBrush. No new brush is created here.
-                            var mainBrush = loader.mainWindow.SliderMiddleMainImageBorder.Background as System.Windows.Media.ImageBrush;
+                            var mainBrush = mainWindow.SliderMiddleMainImageBorder.Background as ImageBrush;
                             if (mainBrush != null)
                             {
-                                mainBrush.ImageSource = loader.images[0];
+                                mainBrush.ImageSource = images[0];
                             }
                             // The border becomes visible only when its image decoded. With no
                             // image it keeps whatever visibility it had.
-                            loader.mainWindow.SliderMiddleMainImageBorder.Visibility = System.Windows.Visibility.Visible;
+                            mainWindow.SliderMiddleMainImageBorder.Visibility = Visibility.Visible;
                         }
-                        if (loader.images[1] != null)
+                        if (images[1] != null)
                         {
-                            var leftBrush = loader.mainWindow.SliderLeftSideImageBorder.Background as System.Windows.Media.ImageBrush;
+                            var leftBrush = mainWindow.SliderLeftSideImageBorder.Background as ImageBrush;
                             if (leftBrush != null)
                             {
-                                leftBrush.ImageSource = loader.images[1];
+                                leftBrush.ImageSource = images[1];
                             }
-                            loader.mainWindow.SliderLeftSideImageBorder.Visibility = System.Windows.Visibility.Visible;
+                            mainWindow.SliderLeftSideImageBorder.Visibility = Visibility.Visible;
                         }
-                        if (loader.images[2] != null)
+                        if (images[2] != null)
                         {
-                            var rightBrush = loader.mainWindow.SliderRightSideImageBorder.Background as System.Windows.Media.ImageBrush;
+                            var rightBrush = mainWindow.SliderRightSideImageBorder.Background as ImageBrush;
                             if (rightBrush != null)
                             {
-                                rightBrush.ImageSource = loader.images[2];
+                                rightBrush.ImageSource = images[2];
                             }
-                            loader.mainWindow.SliderRightSideImageBorder.Visibility = System.Windows.Visibility.Visible;
+                            mainWindow.SliderRightSideImageBorder.Visibility = Visibility.Visible;
                         }
                     });
                 }
@@ -304,20 +292,16 @@ namespace EvmeZa
                 byte[]? imageData = await ContainerManager.MediaHandler.ReadFileAsync("DefaultImages/MainBackgrounds/forest-2x-1.jpg");
                 if (imageData != null)
                 {
-                    var loader = new
-                    {
-                        mainWindow = mainWindow,
-                        image = ConvertBytesToBitmapImage(imageData)
-                    };
+                    var image = ConvertBytesToBitmapImage(imageData);
 
                     // Nothing is dispatched when the data is missing or fails to decode.
-                    if (loader.image != null)
+                    if (image != null)
                     {
-                        await System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+                        await Application.Current.Dispatcher.BeginInvoke(() =>
                         {
-                            if (loader.mainWindow.TopBarImageBrush != null)
+                            if (mainWindow.TopBarImageBrush != null)
                             {
-                                loader.mainWindow.TopBarImageBrush.ImageSource = loader.image;
+                                mainWindow.TopBarImageBrush.ImageSource = image;
                             }
                         });
                     }
@@ -344,11 +328,7 @@ namespace EvmeZa
                 
                 try
                 {
-                    var loader = new
-                    {
-                        mainWindow = mainWindow,
-                        images = new System.Windows.Media.Imaging.BitmapImage?[3]
-                    };
+                    var images = new BitmapImage?[3];
 
                     for (int i = 0; i < imageNames.Length; i++)
                     {
@@ -357,7 +337,7 @@ namespace EvmeZa
                             byte[]? imageData = await ContainerManager.MediaHandler.ReadFileAsync(imageNames[i]);
                             if (imageData != null)
                             {
-                                loader.images[i] = ConvertBytesToBitmapImage(imageData);
+                                images[i] = ConvertBytesToBitmapImage(imageData);
                             }
                         }
                         catch (Exception)
@@ -366,31 +346,31 @@ namespace EvmeZa
                         }
                     }
 
-                    await System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+                    await Application.Current.Dispatcher.BeginInvoke(() =>
                     {
                         // Unlike LoadSliderImagesFromMedia, this never changes border visibility.
-                        if (loader.images[0] != null)
+                        if (images[0] != null)
                         {
-                            var mainBrush = loader.mainWindow.SliderMiddleMainImageBorder.Background as System.Windows.Media.ImageBrush;
+                            var mainBrush = mainWindow.SliderMiddleMainImageBorder.Background as ImageBrush;
                             if (mainBrush != null)
                             {
-                                mainBrush.ImageSource = loader.images[0];
+                                mainBrush.ImageSource = images[0];
                             }
                         }
-                        if (loader.images[1] != null)
+                        if (images[1] != null)
                         {
-                            var leftBrush = loader.mainWindow.SliderLeftSideImageBorder.Background as System.Windows.Media.ImageBrush;
+                            var leftBrush = mainWindow.SliderLeftSideImageBorder.Background as ImageBrush;
                             if (leftBrush != null)
                             {
-                                leftBrush.ImageSource = loader.images[1];
+                                leftBrush.ImageSource = images[1];
                             }
                         }
-                        if (loader.images[2] != null)
+                        if (images[2] != null)
                         {
-                            var rightBrush = loader.mainWindow.SliderRightSideImageBorder.Background as System.Windows.Media.ImageBrush;
+                            var rightBrush = mainWindow.SliderRightSideImageBorder.Background as ImageBrush;
                             if (rightBrush != null)
                             {
-                                rightBrush.ImageSource = loader.images[2];
+                                rightBrush.ImageSource = images[2];
                             }
                         }
                     });
