@@ -168,16 +168,11 @@ namespace EvmeZa
                 // and "1577" plus one byte becomes port 1577.
                 int portFileLength = (int)portReader.BaseStream.Length;
 
-                int length = portFileLength - 1;
-
                 byte[] portBytes = new byte[portFileLength - 1];
 
-                int iPort = 0;
-
-                for (int i = 0; i < length; ++i)
+                for (int i = 0; i < portBytes.Length; ++i)
                 {
-                    var next = portReader.ReadByte();
-                    portBytes[iPort++] = next;
+                    portBytes[i] = portReader.ReadByte();
                 }
 
                 Globals.ServerPort = Convert.ToInt32(Encoding.UTF8.GetString(portBytes));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Dallevo.Core.Logging;
 
 namespace EvmeZa
 {
@@ -14,7 +15,7 @@ namespace EvmeZa
             {
                 if (ContainerManager.MediaHandler == null || !ContainerManager.MediaHandler.IsOpen)
                 {
-                    Dallevo.Core.Logging.Logger.Error("Container is not in Read/Edit mode. Cannot read links.json.");
+                    Logger.Error("Container is not in Read/Edit mode. Cannot read links.json.");
                     return;
                 }
 
@@ -22,7 +23,7 @@ namespace EvmeZa
                 
                 if (fileBytes == null)
                 {
-                    Dallevo.Core.Logging.Logger.Error("links.json was not found in container: " + Config.ContainerPath + "/events/links.json");
+                    Logger.Error("links.json was not found in container: " + Config.ContainerPath + "/events/links.json");
                     return;
                 }
 
@@ -31,7 +32,7 @@ namespace EvmeZa
                 
                 if (string.IsNullOrWhiteSpace(json))
                 {
-                    Dallevo.Core.Logging.Logger.Error("links.json was empty after decoding.");
+                    Logger.Error("links.json was empty after decoding.");
                     return;
                 }
                 
@@ -52,7 +53,7 @@ namespace EvmeZa
                     Dictionary<string, string>? indexedData = JsonSerializer.Deserialize<Dictionary<string, string>>(json, options);
                     if (indexedData == null)
                     {
-                        Dallevo.Core.Logging.Logger.Error("Failed to deserialize links.json.");
+                        Logger.Error("Failed to deserialize links.json.");
                         return;
                     }
                     data = ConvertIndexedArrayToFlat(indexedData);
@@ -70,7 +71,7 @@ namespace EvmeZa
             }
             catch (Exception ex)
             {
-                Dallevo.Core.Logging.Logger.Error("Failed to load links.json.", ex);
+                Logger.Error("Failed to load links.json.", ex);
             }
         }
 
@@ -163,7 +164,7 @@ namespace EvmeZa
 
         private static string NormalizeIndexedKey(string key)
         {
-            System.Text.StringBuilder builder = new(key.Length);
+            StringBuilder builder = new(key.Length);
             foreach (char ch in key)
             {
                 // Control characters, the byte-order mark and zero-width characters left by

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using Microsoft.Win32;
 using Dallevo.Core.Logging;
@@ -16,11 +17,11 @@ namespace EvmeZa
             PopulateResolutions();
         }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
         private static extern bool EnumDisplaySettings(
             string? lpszDeviceName, int iModeNum, ref DeviceMode lpDevMode);
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         private struct DeviceMode
         {
             /// <summary>
@@ -30,7 +31,7 @@ namespace EvmeZa
             /// </summary>
             private const int CCHDEVICENAME = 32;
             private const int CCHFORMNAME = 32;
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = CCHDEVICENAME)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = CCHDEVICENAME)]
             public string DeviceName;
             public short SpecVersion;
             public short DriverVersion;
@@ -46,7 +47,7 @@ namespace EvmeZa
             public short YResolution;
             public short TTOption;
             public short Collate;
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = CCHFORMNAME)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = CCHFORMNAME)]
             public string FormName;
             public short LogPixels;
             public int BitsPerPel;
@@ -89,7 +90,7 @@ namespace EvmeZa
             // The same size is reported once for each refresh rate and colour depth, so the set
             // keeps each WxH only once.
             var resolutions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            DeviceMode vDevMode = new DeviceMode { StructSize = (short)System.Runtime.InteropServices.Marshal.SizeOf<DeviceMode>() };
+            DeviceMode vDevMode = new DeviceMode { StructSize = (short)Marshal.SizeOf<DeviceMode>() };
             int i = 0;
 
             // A null device name means the current display device. Mode indexes are walked from 0

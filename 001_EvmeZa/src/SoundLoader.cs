@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Media;
 using System.Windows;
 using EvmeZa.Framework.Snapshots;
-using Dallevo.Core;
 using Dallevo.Core.Logging;
 
 namespace EvmeZa

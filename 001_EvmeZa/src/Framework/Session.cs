@@ -1,4 +1,3 @@
-using EvmeZa.Converters;
 using EvmeZa.Framework.Enums;
 using EvmeZa.Framework.PacketParser.Client;
 using EvmeZa.Utilities;
@@ -7,7 +6,6 @@ using Dallevo.Core.Networking;
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime;
 using System.Threading.Channels;
 using System.Windows;
 using EvmeZa.Framework.PacketParser.Server;

@@ -1,7 +1,5 @@
 using Dallevo.Core.Container;
 using EvmeZa.Utilities;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace EvmeZa.Framework.Data
 {

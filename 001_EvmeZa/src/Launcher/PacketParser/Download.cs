@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using EvmeZa.Launcher.PacketCreator;
 using Dallevo.Core.Logging;
@@ -21,7 +20,7 @@ namespace EvmeZa.Launcher.PacketParser
                     data[x] = _current.ReadUInt8();
                 }
 
-                await global::EvmeZa.Launcher.UpdateManager.AppendBufferToFile(data);
+                await UpdateManager.AppendBufferToFile(data);
             }
             catch (Exception e)
             {
@@ -40,7 +39,7 @@ namespace EvmeZa.Launcher.PacketParser
                 // request is sent from here.
                 if (response == 1)
                 {
-                    await global::EvmeZa.Launcher.PacketCreator.Download.RequestFile();
+                    await PacketCreator.Download.RequestFile();
                 }
                 else
                 {

@@ -1,6 +1,5 @@
 using Dallevo.Core.Logging;
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
-using Dallevo.Core;
 
 namespace EvmeZa.Framework.PacketCreator.Client
 {

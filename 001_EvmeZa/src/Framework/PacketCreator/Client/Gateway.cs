@@ -1,7 +1,6 @@
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
 using Dallevo.Core.Logging;
 using EvmeZa.Utilities;
-using Dallevo.Core;
 
 namespace EvmeZa.Framework.PacketCreator.Client
 {

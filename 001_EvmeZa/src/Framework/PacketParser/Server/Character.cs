@@ -118,7 +118,7 @@ namespace EvmeZa.Framework.PacketParser.Server
                             {
                                 // True when either automation is on. Only increases count, so
                                 // spending gold never lowers GoldGained.
-                                if (!(!session.MacroStats.AutoHuntEnabled && !session.MacroStats.AutoSkillEnabled))
+                                if (session.MacroStats.AutoHuntEnabled || session.MacroStats.AutoSkillEnabled)
                                 {
                                     session.MacroStats.GoldGained += goldGained;
                                 }
@@ -252,7 +252,7 @@ namespace EvmeZa.Framework.PacketParser.Server
                 byte statusType = current.ReadUInt8();
                 byte statusLevel = current.ReadUInt8();
                 
-                if (!(!session.MacroStats.AutoHuntEnabled && !session.MacroStats.AutoSkillEnabled))
+                if (session.MacroStats.AutoHuntEnabled || session.MacroStats.AutoSkillEnabled)
                 {
                     if (serverId == session.Character.UniqueId) // Your ID
                     {

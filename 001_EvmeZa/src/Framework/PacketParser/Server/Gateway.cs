@@ -1,4 +1,3 @@
-using EvmeZa.Converters;
 using EvmeZa.Framework.PacketCreator.Client;
 using Dallevo.Core.Logging;
 using Dallevo.Core.Networking.SilkroadSecurityAPI;
